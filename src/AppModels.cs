@@ -1,0 +1,29 @@
+namespace RetailManager.Desktop;
+
+/// <summary>
+/// Decides whether an imported category whose name exists is ignored or overwrites the stored one.
+/// </summary>
+public enum CategoryImportConflictMode { SkipExisting, UpdateExisting }
+
+public enum ProductImportConflictMode { SkipExisting, UpdateExisting }
+
+public enum ReportPeriodKind
+{
+    Daily,
+    Monthly,
+    CustomRange
+}
+
+public enum ProductFilter
+{
+    Active,
+    Archived,
+    All
+}
+
+public enum PasswordDialogMode
+{
+    Enable,
+    Change,
+    Disable
+}

@@ -1,0 +1,79 @@
+namespace RetailManager.Desktop;
+
+public sealed class StoreRepository
+{
+    /// <summary>
+    /// Reads sales rows from the metadata sheet plus optional expense and damage sheets; every
+    /// failure adds a warning and yields an empty sales list rather than throwing.
+    /// </summary>
+    private static List<ImportSaleLine> ReadImportWorkbook(string file, List<string> warnings, out List<ImportExpense> expenses, out List<ImportDamage> damages)
+    {
+        expenses = [];
+        damages = [];
+        if (!File.Exists(file)) { warnings.Add(Localization.T("ImportFileMissing")); return []; }
+        try
+        {
+            using var workbook = new ClosedXML.Excel.XLWorkbook(file);
+            if (!workbook.TryGetWorksheet("RetailManager Import Sales", out var metadata))
+            { warnings.Add(Localization.T("ImportInvalidMetadata")); return []; }
+            // Only format version "1" in cell B1 is accepted; any other text, including a
+            // numeric-looking "1.0", is rejected.
+            if (!string.Equals(metadata.Cell(1,2).GetString(), "1", StringComparison.Ordinal))
+            { warnings.Add(Localization.T("ImportUnsupportedVersion")); return []; }
+
+            // Row 3 may hold at most one AlternativeName1 and one AlternativeName2 header, and
+            // they must appear together or not at all.
+            var mappingColumns = metadata.Row(3).CellsUsed().Where(cell => cell.GetString() == "AlternativeName1").Select(cell => cell.Address.ColumnNumber).ToArray();
+            var mappedNameColumns = metadata.Row(3).CellsUsed().Where(cell => cell.GetString() == "AlternativeName2").Select(cell => cell.Address.ColumnNumber).ToArray();
+            if (mappingColumns.Length > 1 || mappedNameColumns.Length > 1 || mappingColumns.Length != mappedNameColumns.Length)
+            { warnings.Add(Localization.T("ImportInvalidMetadata")); return []; }
+            bool hasMappings = mappingColumns.Length == 1;
+            int mappingColumn = hasMappings ? mappingColumns[0] : 0;
+            int mappedNameColumn = hasMappings ? mappedNameColumns[0] : 0;
+
+            // Without mapping columns the alternative names stay null, so a column number of 0 is
+            // never read.
+            string? Optional(ClosedXML.Excel.IXLRow row, int column) => hasMappings ? row.Cell(column).GetString() : null;
+            var lines = new List<ImportSaleLine>();
+            // Data starts at row 4; the first row with a bad date or quantity stops the whole
+            // read, keeping the lines gathered before it.
+            foreach (var row in metadata.RowsUsed().Where(row => row.RowNumber() >= 4))
+            {
+                string Text(int column) => row.Cell(column).GetString();
+                if (!DateTime.TryParse(row.Cell(1).GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)) { warnings.Add(Localization.T("ImportInvalidDate")); break; }
+                // Zero is a valid quantity; only negatives and non-integers stop the read.
+                if (!int.TryParse(row.Cell(4).GetString(), out var quantity) || quantity < 0) { warnings.Add(Localization.T("ImportInvalidQuantity")); break; }
+                lines.Add(new ImportSaleLine(date.Date, row.Cell(2).GetString(), row.Cell(3).GetString(), quantity, Text(5), Text(6), Text(7), Text(8), Text(9), Text(10), Text(11), Text(12), Text(13), Text(14), row.Cell(15).GetString()=="1", Optional(row, mappingColumn), Optional(row, mappedNameColumn), hasMappings));
+            }
+
+            if (workbook.TryGetWorksheet("RetailManager Import Expenses", out var expenseSheet))
+                foreach (var row in expenseSheet.RowsUsed().Skip(1))
+                    if (DateTime.TryParse(row.Cell(1).GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)
+                        && decimal.TryParse(row.Cell(3).GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount))
+                        expenses.Add(new ImportExpense(date.Date, row.Cell(2).GetString(), amount, ExpenseTypes.Normalize(row.Cell(4).GetString()), row.Cell(5).GetString()));
+            if (workbook.TryGetWorksheet("RetailManager Import Damage", out var damageSheet))
+                foreach (var row in damageSheet.RowsUsed().Skip(1))
+                    if (DateTime.TryParse(row.Cell(1).GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)
+                        && int.TryParse(row.Cell(3).GetString(), out var quantity)
+                        && decimal.TryParse(row.Cell(4).GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount))
+                        damages.Add(new ImportDamage(date.Date, row.Cell(2).GetString(), quantity, amount));
+            return lines;
+        }
+        catch (Exception)
+        {
+            warnings.Add(Localization.T("ImportReadFailure"));
+            return [];
+        }
+    }
+
+    public void Export(DateTime date, bool daily, string language, string output)
+    {
+        var start = daily ? date.Date : new DateTime(date.Year, date.Month, 1);
+        // For a month the end is its last day, e.g. February 2024 gives 1 to 29 February.
+        var end = daily ? start : start.AddMonths(1).AddDays(-1);
+        Export(start, end, language, output, daily ? ReportPeriodKind.Day : ReportPeriodKind.Month);
+    }
+
+    public void Export(DateTime from, DateTime toInclusive, string language, string output, bool monthlyClosing = false)
+        => Export(from, toInclusive, language, output, monthlyClosing ? ReportPeriodKind.Month : from.Date==toInclusive.Date ? ReportPeriodKind.Day : ReportPeriodKind.Custom);
+}
