@@ -5,9 +5,6 @@ namespace RetailManager.Desktop.Licensing;
 /// </summary>
 public sealed record StateReadResult(StateReadKind Kind, TrialState? State = null);
 
-public sealed record TrialInitializationEvidence(int StateVersion, string DeviceBinding);
-public sealed record TrialInitializationReadResult(TrialInitializationReadKind Kind, TrialInitializationEvidence? Evidence = null);
-
 /// <summary>
 /// Trial state kept in a file; reading and writing are both delegated to the shared codec.
 /// </summary>

@@ -3,57 +3,6 @@ using System.IO;
 namespace RetailManager.Desktop.Licensing;
 
 /// <summary>
-/// Reads and writes the device-protected paid-licence time record; every failure is folded into a
-/// read kind or false rather than thrown.
-/// </summary>
-internal static class ProtectedPaidLicenseTimeCodec
-{
-    /// <summary>
-    /// Missing file means no record yet; any exception while checking or reading means storage is
-    /// unavailable, which is treated differently from a damaged record.
-    /// </summary>
-    public static PaidLicenseTimeReadResult ReadFile(string path, IProtectedDataService protector)
-    {
-        try
-        {
-            return File.Exists(path) ? Decode(File.ReadAllBytes(path), protector) : new(StateReadKind.Missing);
-        }
-        catch (Exception)
-        {
-            return new(StateReadKind.Unavailable);
-        }
-    }
-
-    /// <summary>
-    /// Both a failed unprotect and a failed deserialize count as Corrupt, so tampered and truncated
-    /// files look the same to callers.
-    /// </summary>
-    public static PaidLicenseTimeReadResult Decode(byte[] protectedBytes, IProtectedDataService protector)
-    {
-        return protector.TryUnprotect(protectedBytes, out var decrypted)
-            && PaidLicenseTimeStateCodec.TryDeserialize(decrypted, out var state)
-            ? new(StateReadKind.Valid, state)
-            : new(StateReadKind.Corrupt);
-    }
-
-    /// <summary>
-    /// The state is serialized, then protected, then written atomically; any exception on the way
-    /// becomes false.
-    /// </summary>
-    public static bool TryWriteFile(string path, PaidLicenseTimeState state, IProtectedDataService protector)
-    {
-        try
-        {
-            return AtomicFile.TryWrite(path, protector.Protect(PaidLicenseTimeStateCodec.Serialize(state)));
-        }
-        catch (Exception)
-        {
-            return false;
-        }
-    }
-}
-
-/// <summary>
 /// Encodes the one-time initialization evidence that proves a paid-licence time record was created
 /// on this device.
 /// </summary>

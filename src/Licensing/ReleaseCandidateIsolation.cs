@@ -49,11 +49,3 @@ public enum StateReadKind
     Corrupt,
     Unavailable
 }
-
-public enum TrialInitializationReadKind
-{
-    Missing,
-    Valid,
-    Corrupt,
-    Unavailable
-}

@@ -5,15 +5,6 @@ using System.Text.Json;
 
 namespace RetailManager.Desktop.Licensing;
 
-/// <summary>
-/// TryUnprotect reports failure through its return value. Every decoder here maps false to Corrupt.
-/// </summary>
-public interface IProtectedDataService
-{
-    byte[] Protect(byte[] plaintext);
-    bool TryUnprotect(byte[] protectedBytes, out byte[] plaintext);
-}
-
 public sealed record TrialInitializationEvidence(
     int StateVersion,
     string DeviceBinding);
@@ -34,31 +25,6 @@ public sealed record TrialInitializationReadResult(
     TrialInitializationReadKind Kind,
     TrialInitializationEvidence? Evidence);
 
-public interface ITrialInitializationStore
-{
-    TrialInitializationReadResult Read();
-    bool TryWrite(TrialInitializationEvidence evidence);
-}
-
-public interface ILicenseTokenStore
-{
-    LicenseTokenStorageResult Load();
-    bool TrySave(string token);
-    bool TryRemove();
-}
-
-public interface IPaidLicenseTimeStore
-{
-    PaidLicenseTimeReadResult Read();
-    bool TryWrite(PaidLicenseTimeState state);
-}
-
-public interface IPaidLicenseTimeInitializationStore
-{
-    PaidLicenseTimeInitializationReadResult Read();
-    bool TryWrite(PaidLicenseTimeInitializationEvidence evidence);
-}
-
 public sealed record PaidLicenseTimeReadResult(
     StateReadKind Kind,
     PaidLicenseTimeState? State = null);
@@ -76,14 +42,6 @@ public sealed record PaidLicenseTimeState(
 public sealed record PaidLicenseTimeInitializationEvidence(
     int StateVersion,
     string DeviceBinding);
-
-public enum PaidLicenseTimeInitializationReadKind
-{
-    Valid,
-    Missing,
-    Unavailable,
-    Corrupt,
-}
 
 public sealed record PaidLicenseTimeInitializationReadResult(
     PaidLicenseTimeInitializationReadKind Kind,
