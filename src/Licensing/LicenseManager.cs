@@ -45,10 +45,10 @@ public sealed class LicenseManager : ILicenseWorkflow
                 DeviceCode: DeviceCode());
         }
 
-        if (stored.Status == LicenseTokenStorageStatus.Present)
+        if (stored.Status == LicenseTokenStorageStatus.Loaded)
         {
             // The null-forgiving token relies on the store supplying a token whenever it reports
-            // Present.
+            // Loaded.
             var license = verifier.VerifyForCurrentDevice(stored.Token!, identityProvider);
             // Paid-time checks run only for a payload that verified or merely expired; any other
             // failure goes straight to FromLicenseResult.
@@ -59,7 +59,7 @@ public sealed class LicenseManager : ILicenseWorkflow
                 var paidTime = paidLicenseTimeEvaluator.Evaluate(license.Payload);
                 // A non-accepted time status takes precedence over the verification result, so
                 // clock or state problems are reported even for an expired licence.
-                if (paidTime.Status != PaidLicenseTimeStatus.Accepted)
+                if (paidTime.Status != PaidLicenseTimeStatus.Valid)
                 {
                     return FromPaidLicenseTime(paidTime, license.Payload);
                 }
@@ -69,7 +69,7 @@ public sealed class LicenseManager : ILicenseWorkflow
         }
 
         // The trial is reached only when the store reports a status other than Unavailable,
-        // Corrupt or Present.
+        // Corrupt or Loaded.
         return FromTrial(trialEvaluator.Evaluate());
     }
 
@@ -120,29 +120,29 @@ public sealed class LicenseManager : ILicenseWorkflow
             LicenseVerificationFailure.None => new EntitlementDecision(
                 EntitlementState.Licensed,
                 true,
-                Payload: result.Payload,
+                License: result.Payload,
                 DeviceCode: DeviceCode()),
             LicenseVerificationFailure.Expired => new EntitlementDecision(
                 EntitlementState.LicenseExpired,
                 false,
-                Payload: result.Payload,
-                Failure: result.Failure,
+                License: result.Payload,
+                LicenseFailure: result.Failure,
                 DeviceCode: DeviceCode()),
             LicenseVerificationFailure.WrongDevice => new EntitlementDecision(
                 EntitlementState.WrongDevice,
                 false,
-                Payload: result.Payload,
-                Failure: result.Failure,
+                License: result.Payload,
+                LicenseFailure: result.Failure,
                 DeviceCode: DeviceCode()),
             LicenseVerificationFailure.DeviceIdentityUnavailable => new EntitlementDecision(
                 EntitlementState.StorageUnavailable,
                 false,
-                Failure: result.Failure),
+                LicenseFailure: result.Failure),
             _ => new EntitlementDecision(
                 EntitlementState.LicenseInvalid,
                 false,
-                Payload: result.Payload,
-                Failure: result.Failure,
+                License: result.Payload,
+                LicenseFailure: result.Failure,
                 DeviceCode: DeviceCode())
         };
 
@@ -155,12 +155,12 @@ public sealed class LicenseManager : ILicenseWorkflow
             TrialStatus.TrialActive => new EntitlementDecision(
                 EntitlementState.TrialActive,
                 true,
-                State: result.State,
+                TrialState: result.State,
                 DeviceCode: DeviceCode()),
             TrialStatus.TrialExpired => new EntitlementDecision(
                 EntitlementState.TrialExpired,
                 false,
-                State: result.State,
+                TrialState: result.State,
                 DeviceCode: DeviceCode()),
             TrialStatus.StateCorrupt => new EntitlementDecision(
                 EntitlementState.StateCorrupt,
@@ -168,12 +168,12 @@ public sealed class LicenseManager : ILicenseWorkflow
             TrialStatus.WrongDevice => new EntitlementDecision(
                 EntitlementState.WrongDevice,
                 false,
-                State: result.State,
+                TrialState: result.State,
                 DeviceCode: DeviceCode()),
             TrialStatus.ClockProblem => new EntitlementDecision(
                 EntitlementState.ClockProblem,
                 false,
-                State: result.State,
+                TrialState: result.State,
                 DeviceCode: DeviceCode()),
             _ => new EntitlementDecision(EntitlementState.StorageUnavailable, false)
         };
@@ -191,22 +191,22 @@ public sealed class LicenseManager : ILicenseWorkflow
             PaidLicenseTimeStatus.ClockProblem => new EntitlementDecision(
                 EntitlementState.ClockProblem,
                 false,
-                Payload: license,
+                License: license,
                 DeviceCode: DeviceCode()),
             PaidLicenseTimeStatus.StateCorrupt => new EntitlementDecision(
                 EntitlementState.StateCorrupt,
                 false,
-                Payload: license,
+                License: license,
                 DeviceCode: DeviceCode()),
             PaidLicenseTimeStatus.WrongDevice => new EntitlementDecision(
                 EntitlementState.WrongDevice,
                 false,
-                Payload: license,
+                License: license,
                 DeviceCode: DeviceCode()),
             _ => new EntitlementDecision(
                 EntitlementState.StorageUnavailable,
                 false,
-                Payload: license,
+                License: license,
                 DeviceCode: DeviceCode())
         };
     }

@@ -28,7 +28,7 @@ public sealed class TrialStateService : ITrialEvaluator
         if (initializationRead.Kind == TrialInitializationReadKind.Corrupt) return new(TrialStatus.StateCorrupt);
         // Initialization evidence bound to another device wins over every other check.
         if (initializationRead.Evidence is not null && !FixedBindingEquals(initializationRead.Evidence.DeviceBinding, code.Binding)) return new(TrialStatus.WrongDevice);
-        if (fileRead.Kind == StateReadKind.Absent && anchorRead.Kind == StateReadKind.Absent)
+        if (fileRead.Kind == StateReadKind.Missing && anchorRead.Kind == StateReadKind.Missing)
         {
             // Both state copies missing while valid initialization evidence exists means the
             // copies were removed, so no new trial starts.
@@ -43,7 +43,7 @@ public sealed class TrialStateService : ITrialEvaluator
         if (states.Any(state => !FixedBindingEquals(state.DeviceBinding, code.Binding))) return new(TrialStatus.WrongDevice);
         // Evidence is written once, before reconciling, for stores created before evidence
         // existed.
-        if (initializationRead.Kind == TrialInitializationReadKind.Absent && !_initializationStore.TryWrite(new(1, code.Binding))) return new(TrialStatus.StorageUnavailable);
+        if (initializationRead.Kind == TrialInitializationReadKind.Missing && !_initializationStore.TryWrite(new(1, code.Binding))) return new(TrialStatus.StorageUnavailable);
         var reconciled = Reconcile(states);
         if (reconciled == null) return new(TrialStatus.StateCorrupt);
         // Repair also happens when the two copies disagree, so both end up identical.
