@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -41,6 +42,12 @@ public sealed class WindowsDeviceIdentityProvider : IDeviceIdentityProvider
         catch (Exception) { return DeviceIdentityResult.Unavailable(); }
     }
 }
+
+/// <summary>
+/// Value is the code shown to the user; Binding is the base64url SHA-256 that licences and stored
+/// state carry.
+/// </summary>
+public sealed record DeviceCode(string Value, string Binding);
 
 public static class DeviceCodeService
 {
