@@ -11,7 +11,7 @@ public enum ReportPeriodKind
 {
     Daily,
     Monthly,
-    CustomRange
+    Custom
 }
 
 public enum ProductFilter

@@ -46,7 +46,7 @@ public static class CategoryTransferService
     public static CategoryTransferPackage Read(string file)
     {
         if (!File.Exists(file) || !Path.GetExtension(file)
-                .Equals(".sellora-categories", StringComparison.OrdinalIgnoreCase)
+                .Equals(".selbetix-categories", StringComparison.OrdinalIgnoreCase)
             || new FileInfo(file).Length > MaximumPackageBytes)
             throw InvalidPackage();
         try

@@ -2,20 +2,15 @@ using System;
 
 namespace RetailManager.Desktop;
 
-public enum DatabaseCompatibilityFailure
-{
-	UnsupportedNewerDatabase,
-	IncompleteOrUnrecognizedDatabase,
-	CorruptDatabase,
-	UpgradeFailed
-}
-
 public sealed class DatabaseCompatibilityException : Exception
 {
 	public DatabaseCompatibilityFailure Failure { get; }
 
+	public DatabaseCompatibilityException(DatabaseCompatibilityFailure failure, Exception? inner = null)
+		: base($"The database cannot be used: {failure}.", inner) => Failure = failure;
+
 	/// <summary>
-	/// Any failure without its own key, including UpgradeFailed, maps to the generic upgrade-failed
+	/// Any failure without its own key, including MigrationFailed, maps to the generic upgrade-failed
 	/// message.
 	/// </summary>
 	public string LocalizationKey => Failure switch

@@ -55,3 +55,10 @@ internal sealed record ImportExpense(
     decimal Amount,
     string Classification,
     string Note);
+
+/// <summary>One parsed Damage row.</summary>
+internal sealed record ImportDamage(
+    DateTime Date,
+    string Name,
+    int Quantity,
+    decimal Purchase);

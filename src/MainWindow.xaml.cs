@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using ClosedXML.Excel;
-using ClosedXML.Excel.Pivots;
 
 namespace RetailManager.Desktop;
 

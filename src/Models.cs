@@ -45,6 +45,20 @@ namespace RetailManager.Desktop
 
     public sealed record Expense(int Id, DateTime Date, string Description, decimal Amount, string Type, string? Note = "");
 
+    public static class ExpenseTypes
+    {
+        /// <summary>
+        /// Maps a stored or typed expense type to Daily, Monthly or TaxPayment, the same way the
+        /// legacy upgrade classifies old rows; anything unknown is Daily.
+        /// </summary>
+        public static string Normalize(string? type) => (type ?? "").Trim().ToLowerInvariant() switch
+        {
+            "monthly" or "fixed" or "monthlyfixed" => "Monthly",
+            "taxpayment" or "tax payment" or "tax" => "TaxPayment",
+            _ => "Daily"
+        };
+    }
+
     public sealed record DaySummary(
         DateTime Date,
         decimal GrossSales,

@@ -69,7 +69,7 @@ public static class ProductTransferService
     {
         // The archive file itself can never be larger than its expanded limit, so this rejects it
         // before the archive is opened.
-        if (!File.Exists(file) || !string.Equals(Path.GetExtension(file), ".sellora-products", StringComparison.OrdinalIgnoreCase) || new FileInfo(file).Length > MaximumExpandedBytes)
+        if (!File.Exists(file) || !string.Equals(Path.GetExtension(file), ".selbetix-products", StringComparison.OrdinalIgnoreCase) || new FileInfo(file).Length > MaximumExpandedBytes)
             throw InvalidPackage();
 
         try

@@ -39,7 +39,7 @@ public sealed record FinancialSummary(
     decimal MonthlyFixedExpenses,
     decimal MonthlyTaxReserve,
     decimal ActualTaxPayments,
-    decimal FinalNetProfit,
+    decimal FinalNetProfit = 0m,
     decimal TotalDiscounts = 0m,
     decimal DamagedItemsCost = 0m,
     decimal OriginalSales = 0m,

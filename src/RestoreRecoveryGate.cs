@@ -29,3 +29,5 @@ public enum RestoreRecoveryResultKind
     CommittedCandidateRecovered,
     RecoveryRequired
 }
+
+public sealed record RestoreRecoveryResult(RestoreRecoveryResultKind Kind);

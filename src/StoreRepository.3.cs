@@ -37,9 +37,9 @@ public sealed partial class StoreRepository
 
     /// <summary>
     /// True maps to a Monthly report, so it can carry a tax reserve and monthly costs; false maps
-    /// to Weekly, where both are zero.
+    /// to Custom, where both are zero.
     /// </summary>
-    public FinancialSummary FinancialSummary(DateTime from, DateTime toExclusive, StoreSettings settings, bool includeTaxReserve) => FinancialSummary(from, toExclusive, settings, includeTaxReserve ? ReportPeriodKind.Monthly : ReportPeriodKind.Weekly);
+    public FinancialSummary FinancialSummary(DateTime from, DateTime toExclusive, StoreSettings settings, bool includeTaxReserve) => FinancialSummary(from, toExclusive, settings, includeTaxReserve ? ReportPeriodKind.Monthly : ReportPeriodKind.Custom);
 
     /// <summary>
     /// Returns the full monthly reserve only for an exact calendar month with the reserve enabled

@@ -1,6 +1,8 @@
+using System.IO;
+
 namespace RetailManager.Desktop;
 
-public sealed class StoreRepository
+public sealed partial class StoreRepository
 {
     /// <summary>
     /// Reads sales rows from the metadata sheet plus optional expense and damage sheets; every
@@ -39,7 +41,7 @@ public sealed class StoreRepository
             // read, keeping the lines gathered before it.
             foreach (var row in metadata.RowsUsed().Where(row => row.RowNumber() >= 4))
             {
-                string Text(int column) => row.Cell(column).GetString();
+                decimal Text(int column) => decimal.Parse(row.Cell(column).GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
                 if (!DateTime.TryParse(row.Cell(1).GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)) { warnings.Add(Localization.T("ImportInvalidDate")); break; }
                 // Zero is a valid quantity; only negatives and non-integers stop the read.
                 if (!int.TryParse(row.Cell(4).GetString(), out var quantity) || quantity < 0) { warnings.Add(Localization.T("ImportInvalidQuantity")); break; }
@@ -71,9 +73,9 @@ public sealed class StoreRepository
         var start = daily ? date.Date : new DateTime(date.Year, date.Month, 1);
         // For a month the end is its last day, e.g. February 2024 gives 1 to 29 February.
         var end = daily ? start : start.AddMonths(1).AddDays(-1);
-        Export(start, end, language, output, daily ? ReportPeriodKind.Day : ReportPeriodKind.Month);
+        Export(start, end, language, output, daily ? ReportPeriodKind.Daily : ReportPeriodKind.Monthly);
     }
 
     public void Export(DateTime from, DateTime toInclusive, string language, string output, bool monthlyClosing = false)
-        => Export(from, toInclusive, language, output, monthlyClosing ? ReportPeriodKind.Month : from.Date==toInclusive.Date ? ReportPeriodKind.Day : ReportPeriodKind.Custom);
+        => Export(from, toInclusive, language, output, monthlyClosing ? ReportPeriodKind.Monthly : from.Date==toInclusive.Date ? ReportPeriodKind.Daily : ReportPeriodKind.Custom);
 }
