@@ -1680,7 +1680,7 @@ public static class Localization
     /// Breadth-first walk of both visual and logical children. It yields lazily, so callers edit
     /// elements (here, column headers) while the walk is still running.
     /// </summary>
-    private static IEnumerable<T> Descendants<T>(DependencyObject root) where T : DependencyObject
+    private static IEnumerable<T> Descendants<T>(DependencyObject root)
     {
         var pending = new Queue<DependencyObject>();
         var visited = new HashSet<DependencyObject>(ReferenceEqualityComparer.Instance);
