@@ -59,6 +59,54 @@ WHERE Date=$date";
         update.ExecuteNonQuery();
     }
 
+    public IReadOnlyList<Expense> Expenses(DateTime from, DateTime toExclusive)
+    {
+        using var connection = Open(); using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Id,Date,Description,Amount,Classification,Note FROM Expenses WHERE Date >= $from AND Date < $to ORDER BY Date,Id";
+        command.Parameters.AddWithValue("$from", Day(from)); command.Parameters.AddWithValue("$to", Day(toExclusive));
+        using var reader = command.ExecuteReader(); var expenses = new List<Expense>();
+        while (reader.Read())
+            expenses.Add(new Expense(reader.GetInt32(0), DateTime.ParseExact(reader.GetString(1), "yyyy-MM-dd", CultureInfo.InvariantCulture),
+                reader.GetString(2), Decimal(reader[3]), reader.GetString(4), reader.GetString(5)));
+        return expenses;
+    }
+
+    /// <summary>
+    /// Id 0 adds the expense; any other id updates it. The day it leaves and the day it lands on
+    /// both get their stored daily expense and net profit rebuilt in the same transaction.
+    /// </summary>
+    public void SaveExpense(Expense expense)
+    {
+        if (string.IsNullOrWhiteSpace(expense.Description) || expense.Amount < 0)
+            throw new InvalidOperationException(Localization.T("ExpenseValidation"));
+        using var connection = Open();
+        using var transaction = connection.BeginTransaction();
+        var dates = new List<DateTime> { expense.Date.Date };
+        if (expense.Id != 0)
+        {
+            using var find = connection.CreateCommand(); find.Transaction = transaction;
+            find.CommandText = "SELECT Date FROM Expenses WHERE Id=$id";
+            find.Parameters.AddWithValue("$id", expense.Id);
+            var previous = find.ExecuteScalar() as string ?? throw new InvalidOperationException(Localization.T("SelectExpense"));
+            dates.Add(DateTime.ParseExact(previous, "yyyy-MM-dd", CultureInfo.InvariantCulture));
+        }
+        using (var command = connection.CreateCommand())
+        {
+            command.Transaction = transaction;
+            var type = ExpenseTypes.Normalize(expense.Type);
+            command.CommandText = expense.Id == 0
+                ? "INSERT INTO Expenses(Date,Description,Amount,Type,Note,Classification) VALUES($date,$description,$amount,$type,$note,$type)"
+                : "UPDATE Expenses SET Date=$date,Description=$description,Amount=$amount,Type=$type,Note=$note,Classification=$type WHERE Id=$id";
+            command.Parameters.AddWithValue("$id", expense.Id); command.Parameters.AddWithValue("$date", Day(expense.Date));
+            command.Parameters.AddWithValue("$description", expense.Description.Trim()); command.Parameters.AddWithValue("$amount", Money(expense.Amount));
+            command.Parameters.AddWithValue("$type", type); command.Parameters.AddWithValue("$note", expense.Note ?? "");
+            command.ExecuteNonQuery();
+        }
+        foreach (var date in dates.Distinct()) RefreshDailyDerived(connection, transaction, date);
+        transaction.Commit();
+        HasMeaningfulChanges = true;
+    }
+
     public decimal DailyExpenses(DateTime date) => ExpenseTotal(date.Date, date.Date.AddDays(1), "Daily");
 
     public decimal MonthlyFixed(DateTime month) =>

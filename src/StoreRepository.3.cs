@@ -272,6 +272,15 @@ public sealed partial class StoreRepository
         HasMeaningfulChanges = true;
     }
 
+    /// <summary>
+    /// Alternative names are normalized like primary names; a blank one is stored as null.
+    /// </summary>
+    public static string? NormalizeAlternativeName(string? value)
+    {
+        var normalized = EntityNamePolicy.Normalize(value);
+        return normalized.Length == 0 ? null : normalized;
+    }
+
     private static int FindOrCreateImportProduct(SqliteConnection connection, SqliteTransaction tx, ImportSaleLine line)
     {
         using (SqliteCommand find = connection.CreateCommand())

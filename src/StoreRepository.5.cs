@@ -12,6 +12,8 @@ namespace RetailManager.Desktop;
 
 public sealed partial class StoreRepository
 {
+    private static string T(string language, string key) => Localization.Translate(key, language);
+
     /// <summary>
     /// Writes one workbook for the inclusive day range: a visible sales matrix and summary sheet,
     /// plus three very hidden sheets of plain text meant for re-import. Throws if the end date
