@@ -90,6 +90,51 @@ public sealed class MainViewModel : Bindable
     public Command SetOrangeAccentCommand { get; }
     public Command SetTealAccentCommand { get; }
     public Command SetSlateAccentCommand { get; }
+
+    public MainViewModel(StoreRepository repository)
+    {
+        this.repository = repository;
+        Settings = repository.Settings();
+        Languages = [new("en", Localization.T("English")), new("ru", Localization.T("Russian")), new("ar", Localization.T("Arabic"))];
+        currencyOptions = new(CurrencyCatalog.Codes.Select(code => new CurrencyOption(code, CurrencyCatalog.LocalizedName(code, Settings.Language))));
+        // The dates are set before the first load, which builds the year lists around them.
+        dashboardDate = salesDate = reportDate = expenseDate = reportFromDate = reportToDate = expenseFromDate = expenseToDate = DateTime.Today;
+        dashboardMonthDate = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+        GoDashboardCommand = new(() => RequestNavigation(0));
+        GoSalesCommand = new(() => RequestNavigation(1));
+        GoProductsCommand = new(() => RequestNavigation(2));
+        GoExpensesCommand = new(() => RequestNavigation(3));
+        GoReportsCommand = new(NavigateToReports);
+        OpenDashboardReportCommand = new(OpenDashboardReport);
+        SetDashboardDailyModeCommand = new(() => DashboardMode = "Daily");
+        SetDashboardMonthlyModeCommand = new(() => DashboardMode = "Monthly");
+        DashboardTodayCommand = new(() => DashboardDate = DateTime.Today);
+        DashboardThisMonthCommand = new(() => DashboardMonthDate = DateTime.Today);
+        GoSettingsCommand = new(() => RequestNavigation(5));
+        SaveSalesCommand = new(SaveSales);
+        ToggleLockCommand = new(ToggleLock);
+        LoadReportCommand = new(LoadReport);
+        ExportCommand = new(Export);
+        SaveSettingsCommand = new(SaveSettings);
+        BackupCommand = new(CreateManualBackup);
+        RestoreCommand = new(Restore);
+        OpenBackupsCommand = new(OpenBackups);
+        SetLightThemeCommand = new(() => SetTheme("Light"));
+        SetDarkThemeCommand = new(() => SetTheme("Dark"));
+        SetSystemThemeCommand = new(() => SetTheme("System"));
+        SetBlueAccentCommand = new(() => SetAccent("Blue"));
+        SetGreenAccentCommand = new(() => SetAccent("Green"));
+        SetPurpleAccentCommand = new(() => SetAccent("Purple"));
+        SetOrangeAccentCommand = new(() => SetAccent("Orange"));
+        SetTealAccentCommand = new(() => SetAccent("Teal"));
+        SetSlateAccentCommand = new(() => SetAccent("Slate"));
+        backupTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(Math.Max(1, Settings.BackupIntervalMinutes)) };
+        backupTimer.Tick += AutomaticBackupTick;
+        ReloadAll();
+        // The startup backup runs at once; the caller reads HasAutomaticBackupFailure right after.
+        TryDailyBackup();
+        backupTimer.Start();
+    }
     public int SelectedPage
     {
         get => selectedPage;
@@ -1145,7 +1190,7 @@ public sealed class MainViewModel : Bindable
             return;
         // Authorization is asked only after the user confirms. It is tied to the active window
         // when there is one.
-        if (!SensitiveOperationAuthorization.Request(this, Desktop.SensitiveOperation.RestoreBackup, Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)))
+        if (!SensitiveOperationAuthorization.Request(this, Desktop.SensitiveOperation.Restore, Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)))
             return;
         try
         {
