@@ -42,7 +42,7 @@ public partial class CategoryEditor : Window
         // order and status and replaces only the names and icon.
         Result = original is null
             ? new Category("", "", EnglishBox.Text.Trim(), RussianBox.Text.Trim(), ArabicBox.Text.Trim(), SelectedIconKey, 0, true)
-            : original.Value with
+            : original with
             {
                 EnglishName = EnglishBox.Text.Trim(),
                 RussianName = RussianBox.Text.Trim(),

@@ -1,3 +1,7 @@
+using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+
 namespace RetailManager.Desktop;
 
 public static class CurrencyCatalog
@@ -33,4 +37,22 @@ public sealed class CurrencyOption(string code, string name) : Bindable
     public string Name { get; private set; } = name;
     public void SetLocalizedName(string name) { Name = name; Raise(nameof(Name)); }
     public override string ToString() => Name;
+}
+
+/// <summary>
+/// Shows an amount followed by its currency's symbol, as "1,250.00 ₽". Bound, it takes the main
+/// window's base currency and the format in the parameter ("N2" without one).
+/// </summary>
+public sealed class CurrencyAmountConverter : IValueConverter
+{
+    public static string Format(decimal amount, string? currencyCode, CultureInfo culture, string format)
+        => $"{amount.ToString(format, culture)} {CurrencyCatalog.Symbol(currencyCode)}";
+
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => value is decimal amount
+            ? Format(amount, (Application.Current?.MainWindow?.DataContext as MainViewModel)?.Settings.BaseCurrency, culture, parameter as string ?? "N2")
+            : "";
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+        => Binding.DoNothing;
 }

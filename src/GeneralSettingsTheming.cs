@@ -36,7 +36,7 @@ public static class AccentCatalog
     /// Returns the base colour and a lighter variant for dark mode. Unknown accents get the Blue
     /// pair.
     /// </summary>
-    public static (string Base, string Dark) Colors(string? value) => Normalize(value) switch
+    public static (string Light, string Dark) Colors(string? value) => Normalize(value) switch
     {
         "Green" => ("#078A3E", "#55D98A"),
         "Purple" => ("#7438BF", "#B58AFF"),
@@ -80,8 +80,48 @@ public static class ThemeResolver
 
 public static class ThemeManager
 {
+    /// <summary>
+    /// Writes the resolved mode's shared brushes into the application's resources, where
+    /// ThemeModeBrushConverter reads them.
+    /// </summary>
     public static void Apply(Application app, string resolvedMode)
     {
+        var blue = AccentCatalog.Colors("Blue");
+        app.Resources["Blue"] = Brush(resolvedMode == "Dark" ? blue.Dark : blue.Light);
+        app.Resources["CardBackground"] = Brush(Surface(resolvedMode));
+    }
+
+    internal static string Surface(string resolvedMode) => resolvedMode == "Dark" ? "#111B2A" : "#FFFFFF";
+
+    internal static SolidColorBrush Brush(string value) => new((Color)ColorConverter.ConvertFromString(value));
+}
+
+/// <summary>
+/// Themes a dialog after the general settings: the resolved mode sets the dialog's own background
+/// and text colour, and the accent is written to its resources as GeneralSettings.Accent and
+/// GeneralSettings.OnAccent, like the other page themes do.
+/// </summary>
+public static class GeneralSettingsTheme
+{
+    public static readonly DependencyProperty ModeProperty = DependencyProperty.RegisterAttached(
+        "Mode", typeof(string), typeof(GeneralSettingsTheme), new PropertyMetadata(null, OnChanged));
+    public static readonly DependencyProperty AccentProperty = DependencyProperty.RegisterAttached(
+        "Accent", typeof(string), typeof(GeneralSettingsTheme), new PropertyMetadata(null, OnChanged));
+
+    public static string? GetMode(DependencyObject element) => (string?)element.GetValue(ModeProperty);
+    public static void SetMode(DependencyObject element, string? value) => element.SetValue(ModeProperty, value);
+    public static string? GetAccent(DependencyObject element) => (string?)element.GetValue(AccentProperty);
+    public static void SetAccent(DependencyObject element, string? value) => element.SetValue(AccentProperty, value);
+
+    private static void OnChanged(DependencyObject element, DependencyPropertyChangedEventArgs args)
+    {
+        if (element is not System.Windows.Controls.Control scope) return;
+        var dark = ThemeResolver.Resolve(GetMode(scope), ThemeResolver.SystemUsesDark()) == "Dark";
+        scope.Background = ThemeManager.Brush(ThemeManager.Surface(dark ? "Dark" : "Light"));
+        scope.Foreground = ThemeManager.Brush(ThemeManager.Surface(dark ? "Light" : "Dark"));
+        var colors = AccentCatalog.Colors(GetAccent(scope));
+        scope.Resources["GeneralSettings.Accent"] = ThemeManager.Brush(dark ? colors.Dark : colors.Light);
+        scope.Resources["GeneralSettings.OnAccent"] = ThemeManager.Brush(ThemeManager.Surface(dark ? "Dark" : "Light"));
     }
 }
 

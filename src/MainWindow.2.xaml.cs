@@ -380,7 +380,7 @@ public partial class MainWindow : Window
             var preview = ViewModel.PreviewExcelImport(dialog.FileName);
             var details = Localization.T("ImportPreview") + Environment.NewLine +
                 preview.FileName + Environment.NewLine +
-                Localization.T("ImportDateRange") + ": " + preview.FromDate.ToString("dd/MM/yyyy") + " — " + preview.ToDate.ToString("dd/MM/yyyy") + Environment.NewLine +
+                Localization.T("ImportDateRange") + ": " + preview.FromDate?.ToString("dd/MM/yyyy") + " — " + preview.ToDate?.ToString("dd/MM/yyyy") + Environment.NewLine +
                 Localization.T("Products") + ": " + preview.ProductCount + "; " + Localization.T("SalesDays") + ": " + preview.SalesDays + "; " + Localization.T("QuantityRecords") + ": " + preview.QuantityRecords + "; " + Localization.T("Expenses") + ": " + preview.ExpenseCount + Environment.NewLine +
                 Localization.T("DateConflicts") + ": " + preview.ConflictingDates.Count;
 
@@ -400,9 +400,9 @@ public partial class MainWindow : Window
                 MessageBoxImage.Warning);
             if (result == MessageBoxResult.Cancel)
                 return;
-            // Yes overwrites data on conflicting dates, and No keeps the existing data. The policy
-            // is fixed before authorization is asked.
-            policy = result == MessageBoxResult.Yes ? ImportConflictPolicy.Overwrite : ImportConflictPolicy.KeepExisting;
+            // Yes skips conflicting dates and keeps the existing data, and No replaces them. The
+            // policy is fixed before authorization is asked.
+            policy = result == MessageBoxResult.Yes ? ImportConflictPolicy.Skip : ImportConflictPolicy.Replace;
             // Authorization is requested only after the user has confirmed, and before anything is
             // written. Denial ends the import silently.
             if (!SensitiveOperationAuthorization.Request(ViewModel, SensitiveOperation.Import, this))

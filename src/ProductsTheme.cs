@@ -102,7 +102,7 @@ public static class ProductsTheme
     {
         var colors = AccentCatalog.Colors(accent ?? "Blue");
         bool dark = resolvedTheme == "Dark";
-        var accentBrush = Brush(dark ? colors.DarkValue : colors.LightValue);
+        var accentBrush = Brush(dark ? colors.Dark : colors.Light);
         scope.Resources["Products.Accent"] = accentBrush;
         scope.Resources["Products.OnAccent"] = Brush(dark ? "#111B2A" : "#FFFFFF");
         // In dark themes every feedback and filter brush uses the accent; light themes use fixed

@@ -10,6 +10,11 @@ public partial class StyledMessageBox
     /// </summary>
     public MessageBoxResult Result { get; private set; } = MessageBoxResult.Cancel;
 
+    public StyledMessageBox(string message, string title)
+        : this(message, title, MessageBoxButton.OK, MessageBoxImage.None)
+    {
+    }
+
     public StyledMessageBox(string message, string title,
         MessageBoxButton buttons, MessageBoxImage icon)
     {
