@@ -67,7 +67,8 @@ public sealed partial class StoreRepository
         var manifestEntry = archive.GetEntry(ManifestEntryName);
         if (manifestEntry == null || manifestEntry.Length > MaximumManifestBytes) throw new InvalidDataException("The backup manifest is missing or too large.");
         BackupManifest? manifest;
-        using (var stream = manifestEntry.Open()) manifest = JsonSerializer.Deserialize<BackupManifest>(stream, ManifestJson);
+        try { using var stream = manifestEntry.Open(); manifest = JsonSerializer.Deserialize<BackupManifest>(stream, ManifestJson); }
+        catch (JsonException error) { throw new InvalidDataException("The backup manifest is not valid.", error); }
         if (manifest == null || manifest.Format != BackupFormat || manifest.FormatVersion != BackupFormatVersion || manifest.Database?.ArchivePath != DatabaseEntryName ||
             manifest.Images == null || manifest.Images.Count > MaximumImageCount ||
             manifest.Images.Any(image => image?.ProductIds == null || image.Length > MaximumImageBytes || !IsImageEntryName(image.ArchivePath)) ||

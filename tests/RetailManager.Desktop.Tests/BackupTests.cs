@@ -174,6 +174,13 @@ public sealed class BackupTests : StoreTestBase
         AddProduct("Coffee", tea.CategoryId, 1, 2);
 
         Assert.Throws<InvalidDataException>(() => Store.Restore(backup));
+        using (var archive = ZipFile.Open(backup, ZipArchiveMode.Update))
+        {
+            archive.GetEntry("manifest.json")!.Delete();
+            using var stream = archive.CreateEntry("manifest.json").Open();
+            stream.Write("{ not json"u8);
+        }
+        Assert.Throws<InvalidDataException>(() => Store.Restore(backup));
         Assert.Equal(["Coffee", "Juice", "Tea"], ProductNames(Store));
         Assert.Equal(Picture, File.ReadAllBytes(image));
         Assert.False(RestoreLeftovers);
