@@ -22,7 +22,7 @@ public sealed class SaleLine : Bindable
         get => quantity;
         set
         {
-            if (!Set(ref quantity, value)) return;
+            if (!Set(ref quantity, Math.Max(0, value))) return;
             Raise(nameof(Total));
             Raise(nameof(TotalProfit));
             Changed?.Invoke();
