@@ -131,8 +131,9 @@ public sealed class MainViewModel : Bindable
         backupTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(Math.Max(1, Settings.BackupIntervalMinutes)) };
         backupTimer.Tick += AutomaticBackupTick;
         ReloadAll();
-        // The startup backup runs at once; the caller reads HasAutomaticBackupFailure right after.
-        TryDailyBackup();
+        // The startup backup runs at once when automatic backups are on; the caller reads
+        // HasAutomaticBackupFailure right after.
+        if (Settings.AutomaticBackupEnabled) TryDailyBackup();
         backupTimer.Start();
     }
     public int SelectedPage
