@@ -50,7 +50,7 @@ public sealed class CurrencyAmountConverter : IValueConverter
 
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         => value is decimal amount
-            ? Format(amount, (Application.Current?.MainWindow?.DataContext as MainViewModel)?.Settings.BaseCurrency, culture, parameter as string ?? "N2")
+            ? Format(amount, (Application.Current?.Windows.OfType<MainWindow>().FirstOrDefault()?.DataContext as MainViewModel)?.Settings.BaseCurrency, culture, parameter as string ?? "N2")
             : "";
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
