@@ -119,16 +119,19 @@ public sealed partial class StoreRepository
     /// Points each product listed in the manifest at its image's place in the live images folder.
     /// </summary>
     private static void RewriteStagedImagePaths(string database, string imagesFolder, BackupManifest manifest)
+        => RewriteStagedImagePaths(database, imagesFolder, manifest.Images.Select(image => (Path.GetFileName(image.ArchivePath), image.ProductIds)));
+
+    private static void RewriteStagedImagePaths(string database, string imagesFolder, IEnumerable<(string FileName, IReadOnlyList<int> ProductIds)> images)
     {
         using var connection = new SqliteConnection($"Data Source={database};Pooling=False");
         connection.Open();
         using var transaction = connection.BeginTransaction();
-        foreach (var image in manifest.Images)
+        foreach (var image in images)
             foreach (var id in image.ProductIds)
             {
                 using var command = connection.CreateCommand(); command.Transaction = transaction;
                 command.CommandText = "UPDATE Products SET ImagePath=$path WHERE Id=$id";
-                command.Parameters.AddWithValue("$path", Path.Combine(imagesFolder, Path.GetFileName(image.ArchivePath)));
+                command.Parameters.AddWithValue("$path", Path.Combine(imagesFolder, image.FileName));
                 command.Parameters.AddWithValue("$id", id);
                 command.ExecuteNonQuery();
             }
@@ -140,8 +143,8 @@ public sealed partial class StoreRepository
 
     /// <summary>
     /// A bare database replaces only the live database, through the same journal with SwapsImages
-    /// false; the images it refers to must already be in the live images folder. Failures before
-    /// anything live moves are thrown as they are.
+    /// false; the images it refers to must already be in the live images folder, where its products
+    /// are pointed. Failures before anything live moves are thrown as they are.
     /// </summary>
     public RestoreResult RestoreLegacyBackup(string file)
     {
@@ -154,7 +157,7 @@ public sealed partial class StoreRepository
             Directory.CreateDirectory(paths.Stage); File.Copy(file, staged);
             DatabaseSchema.Initialize(staged);
             ValidateDatabaseSnapshot(staged, ReadSchemaVersion(staged));
-            try { ReadImageInventory(staged, true, ProductImagesFolder); }
+            try { RewriteStagedImagePaths(staged, ProductImagesFolder, ReadImageInventory(staged, true, ProductImagesFolder).Select(image => (image.FileName, image.ProductIds))); }
             catch (BackupRequiredImageException) { throw new LegacyBackupImagesMissingException(); }
             journal = journal with { Original = GenerationEvidence(DatabasePath, ProductImagesFolder), Candidate = GenerationEvidence(staged, ProductImagesFolder) };
         }

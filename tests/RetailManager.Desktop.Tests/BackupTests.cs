@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using Microsoft.Data.Sqlite;
 using RetailManager.Desktop;
 using Xunit;
 
@@ -57,10 +58,20 @@ public sealed class BackupTests : StoreTestBase
         var image = GiveImage(Store, tea, Picture);
         var legacy = Path.Combine(Root, "old.db");
         File.Copy(Store.DatabasePath, legacy);
+        using (var connection = new SqliteConnection($"Data Source={legacy};Pooling=False"))
+        {
+            // The old store kept its images in another folder; the file names still match.
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "UPDATE Products SET ImagePath=$path WHERE ImagePath IS NOT NULL";
+            command.Parameters.AddWithValue("$path", Path.Combine(Root, "elsewhere", Path.GetFileName(image)));
+            command.ExecuteNonQuery();
+        }
         AddProduct("Coffee", tea.CategoryId, 1, 2);
 
         Assert.True(Store.Restore(legacy).IsLegacyDatabaseOnly);
         Assert.Equal(["Juice", "Tea"], ProductNames(Store));
+        Assert.Equal(image, Store.Products().Single(product => product.Name == "Tea").ImagePath);
         Assert.Equal(Picture, File.ReadAllBytes(image));
 
         AddProduct("Cola", tea.CategoryId, 1, 2);
