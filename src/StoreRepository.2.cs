@@ -320,10 +320,13 @@ VALUES($date,$product,$name,$quantity,$purchase,$total,$created)";
         command.Parameters.AddWithValue("$from", Day(from));
         command.Parameters.AddWithValue("$to", Day(toExclusive));
         using var reader = command.ExecuteReader(); var result = new List<DaySummary>();
+        // Net profit and the migrated totals are computed in SQL floating point, which can leave a
+        // residue such as 3.5999999999999996, so each amount is read to the cent.
+        decimal Amount(int column) => Calculations.Round(Decimal(reader[column]));
         while (reader.Read()) result.Add(new DaySummary(DateTime.ParseExact(reader.GetString(0), "yyyy-MM-dd", CultureInfo.InvariantCulture),
-            Decimal(reader[1]), Decimal(reader[2]), Decimal(reader[3]), Decimal(reader[4]), Decimal(reader[5]),
-            Decimal(reader[6]), Decimal(reader[7]), Decimal(reader[8]), Decimal(reader[9]), Decimal(reader[10]),
-            Decimal(reader[11]), Decimal(reader[12]), Decimal(reader[13])));
+            Amount(1), Amount(2), Amount(3), Amount(4), Amount(5),
+            Amount(6), Amount(7), Amount(8), Amount(9), Amount(10),
+            Amount(11), Amount(12), Amount(13)));
         return result;
     }
 

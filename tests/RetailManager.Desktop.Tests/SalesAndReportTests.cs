@@ -41,6 +41,21 @@ public sealed class SalesAndReportTests : StoreTestBase
     }
 
     [Fact]
+    public void DayWhoseNetComesToZeroReadsBackAsZero()
+    {
+        var category = Store.CreateCategory("Bakery", "Выпечка", "مخبوزات");
+        var bun = AddProduct("Bun", category.Id, 0.40m, 1.10m);
+        var loaf = AddProduct("Loaf", category.Id, 1.00m, 2.50m);
+        var settings = new StoreSettings { BasePay = 10, Threshold = 1000 };
+        Store.SaveSale(Day, 17.70m, 0, [Line(bun, 7), Line(loaf, 4)], settings);
+        // Profit 10.90 less pay 10 less the expense 0.90 leaves a float residue in the stored net.
+        Store.SaveExpense(new Expense(0, Day, "Bags", 0.90m, "Daily"));
+        var month = new DateTime(2024, 3, 1);
+        var summary = Store.FinancialSummary(month, month.AddMonths(1), settings, ReportPeriodKind.Monthly);
+        Assert.Equal((0m, 0m), (Store.DaySummary(Day)!.NetProfit, summary.FinalNetProfit));
+    }
+
+    [Fact]
     public void SaveRejectsDiscountAboveSalesAndNegativeBonus()
     {
         var (first, _, settings) = SaveSampleDay();
