@@ -1196,7 +1196,7 @@ public sealed class MainViewModel : Bindable
         try
         {
             var result = repository.Restore(file);
-            ReloadAll();
+            LoadStoredSettings();
             BackupStatus = RestoreSuccessMessage(result.IsLegacyDatabaseOnly);
             MessageBox.Show(BackupStatus, Localization.T("AppName"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -1317,26 +1317,7 @@ public sealed class MainViewModel : Bindable
         var safetyBackup = repository.ResetData(scope);
         if (scope is ResetScope.Settings or ResetScope.Full)
         {
-            var loaded = repository.Settings();
-            Settings.CardFeePercent = loaded.CardFeePercent;
-            Settings.BasePay = loaded.BasePay;
-            Settings.Threshold = loaded.Threshold;
-            Settings.Bonus = loaded.Bonus;
-            Settings.Language = loaded.Language;
-            Settings.BaseCurrency = loaded.BaseCurrency;
-            Settings.ThemeMode = loaded.ThemeMode;
-            Settings.AccentColor = loaded.AccentColor;
-            Settings.AutomaticBackupEnabled = loaded.AutomaticBackupEnabled;
-            Settings.BackupIntervalMinutes = loaded.BackupIntervalMinutes;
-            Settings.QuarterlyTaxAmount = loaded.QuarterlyTaxAmount;
-            Settings.TaxReserveEnabled = loaded.TaxReserveEnabled;
-            Localization.Apply(Settings.Language);
-            foreach (var option in currencyOptions)
-            {
-                option.SetLocalizedName(CurrencyCatalog.LocalizedName(option.Code, Settings.Language));
-            }
-            ReloadAll();
-            RaiseAll();
+            LoadStoredSettings();
         }
         else if (scope == ResetScope.Products) { LoadProducts(); LoadSales(); LoadDashboard(); LoadReport(); }
         else if (scope == ResetScope.Sales) { LoadSales(); LoadDashboard(); LoadReport(); }
@@ -1344,6 +1325,34 @@ public sealed class MainViewModel : Bindable
         BackupStatus = Localization.T("SafetyBackupCreated") + ": " + Path.GetFileName(safetyBackup);
         LoadBackups();
         return safetyBackup;
+    }
+
+    /// <summary>
+    /// Copies the stored settings into the bound instance, then applies their language and
+    /// currency names and reloads every view; used after a reset or a restore.
+    /// </summary>
+    private void LoadStoredSettings()
+    {
+        var loaded = repository.Settings();
+        Settings.CardFeePercent = loaded.CardFeePercent;
+        Settings.BasePay = loaded.BasePay;
+        Settings.Threshold = loaded.Threshold;
+        Settings.Bonus = loaded.Bonus;
+        Settings.Language = loaded.Language;
+        Settings.BaseCurrency = loaded.BaseCurrency;
+        Settings.ThemeMode = loaded.ThemeMode;
+        Settings.AccentColor = loaded.AccentColor;
+        Settings.AutomaticBackupEnabled = loaded.AutomaticBackupEnabled;
+        Settings.BackupIntervalMinutes = loaded.BackupIntervalMinutes;
+        Settings.QuarterlyTaxAmount = loaded.QuarterlyTaxAmount;
+        Settings.TaxReserveEnabled = loaded.TaxReserveEnabled;
+        Localization.Apply(Settings.Language);
+        foreach (var option in currencyOptions)
+        {
+            option.SetLocalizedName(CurrencyCatalog.LocalizedName(option.Code, Settings.Language));
+        }
+        ReloadAll();
+        RaiseAll();
     }
     public string CreateVerifiedDeletionBackup(string destination)
         => repository.CreateVerifiedFullBackupForDeletion(destination);
