@@ -1280,7 +1280,12 @@ public sealed class MainViewModel : Bindable
     /// </summary>
     public void ChangeQuantity(SaleLine line, int change) { if (!IsSalesLocked) { line.Quantity += change; MarkSalesChanged(); } }
 
-    public IReadOnlyList<Product> GetActiveProducts() => repository.Products(Settings.Language, false, "");
+    /// <summary>
+    /// The active products, plus the product keepProductId names even when it is archived, so an
+    /// edited damaged item stays on its own product.
+    /// </summary>
+    public IReadOnlyList<Product> GetActiveProducts(int keepProductId = 0)
+        => repository.Products(Settings.Language, true, "").Where(product => product.Active || product.Id == keepProductId).ToList();
     public void AddDamage(DamagedItem item)
     {
         if (IsSalesLocked) throw new InvalidOperationException(Localization.T("UnlockBeforeSave"));

@@ -145,8 +145,8 @@ public partial class MainWindow : Window
 
     private void OpenDamage(DamagedItem item, DamagedItem? original)
     {
-        var products = ViewModel.GetActiveProducts();
-        // The editor needs at least one active product to choose from.
+        var products = ViewModel.GetActiveProducts(item.ProductId);
+        // The editor needs at least one product to choose from.
         if (products.Count == 0)
         {
             MessageBox.Show(Localization.T("NoProducts"), Localization.T("AppName"));
