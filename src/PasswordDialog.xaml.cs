@@ -24,7 +24,7 @@ public partial class PasswordDialog : Window
             : mode == PasswordDialogMode.Enable ? Localization.T("SettingsEnableLock") : Localization.T("DisablePassword");
         Description.Text = mode == PasswordDialogMode.Change
             ? Localization.T("ChangePasswordNote")
-            : mode == PasswordDialogMode.Enable ? Localization.T("PasswordSetupNote") : Localization.T("DisablePasswordNote");
+            : mode == PasswordDialogMode.Enable ? viewModel.PasswordSetupNote : Localization.T("DisablePasswordNote");
         Submit.Content = Heading.Text;
         // Enable hides the current password box, since there is no stored hash yet to check
         // against.
