@@ -36,7 +36,6 @@ public sealed class CurrencyOption(string code, string name) : Bindable
     public string Code { get; } = code;
     public string Name { get; private set; } = name;
     public void SetLocalizedName(string name) { Name = name; Raise(nameof(Name)); }
-    public override string ToString() => Name;
 }
 
 /// <summary>

@@ -98,8 +98,7 @@ public static class ThemeManager
 
 /// <summary>
 /// Themes a dialog after the general settings: the resolved mode sets the dialog's own background
-/// and text colour, and the accent is written to its resources as GeneralSettings.Accent and
-/// GeneralSettings.OnAccent, like the other page themes do.
+/// and text colour.
 /// </summary>
 public static class GeneralSettingsTheme
 {
@@ -119,9 +118,6 @@ public static class GeneralSettingsTheme
         var dark = ThemeResolver.Resolve(GetMode(scope), ThemeResolver.SystemUsesDark()) == "Dark";
         scope.Background = ThemeManager.Brush(ThemeManager.Surface(dark ? "Dark" : "Light"));
         scope.Foreground = ThemeManager.Brush(ThemeManager.Surface(dark ? "Light" : "Dark"));
-        var colors = AccentCatalog.Colors(GetAccent(scope));
-        scope.Resources["GeneralSettings.Accent"] = ThemeManager.Brush(dark ? colors.Dark : colors.Light);
-        scope.Resources["GeneralSettings.OnAccent"] = ThemeManager.Brush(ThemeManager.Surface(dark ? "Dark" : "Light"));
     }
 }
 

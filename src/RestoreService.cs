@@ -64,10 +64,7 @@ public sealed class RestoreRecoveryRequiredException : Exception
     public RestoreRecoveryRequiredException(Exception inner) : base("An interrupted restore requires recovery.", inner) { }
 }
 
-public sealed class RestoreInterruptionException : Exception
-{
-    public RestoreInterruptionException() : base("Simulated interrupted restore.") { }
-}
+public sealed class RestoreInterruptionException : Exception;
 
 /// <summary>
 /// A legacy database refers to product images that are not in the current data.

@@ -71,8 +71,7 @@ public sealed partial class StoreRepository
         catch (JsonException error) { throw new InvalidDataException("The backup manifest is not valid.", error); }
         if (manifest == null || manifest.Format != BackupFormat || manifest.FormatVersion != BackupFormatVersion || manifest.Database?.ArchivePath != DatabaseEntryName ||
             manifest.Images == null || manifest.Images.Count > MaximumImageCount ||
-            manifest.Images.Any(image => image?.ProductIds == null || image.Length > MaximumImageBytes || !IsImageEntryName(image.ArchivePath)) ||
-            manifest.Images.Select(image => image.ArchivePath).Distinct(StringComparer.OrdinalIgnoreCase).Count() != manifest.Images.Count)
+            manifest.Images.Any(image => image?.ProductIds == null || image.Length > MaximumImageBytes))
             throw new InvalidDataException("The backup manifest is not valid.");
         foreach (var (name, sha256, length) in manifest.Images.Select(image => (image.ArchivePath, image.Sha256, image.Length)).Prepend((manifest.Database.ArchivePath, manifest.Database.Sha256, manifest.Database.Length)))
         {
@@ -93,26 +92,19 @@ public sealed partial class StoreRepository
         return manifest;
     }
 
-    private static bool IsImageEntryName(string? name)
-        => name != null && name.StartsWith(ImagesEntryFolder, StringComparison.Ordinal) && Path.GetFileName(name) is { Length: > 0 } file &&
-           file is not ("." or "..") && name == ImagesEntryFolder + file;
-
     /// <summary>
     /// Lays the bundle out as the restore expects it: stage/retailmanager.db and
-    /// stage/ProductImages (created even when empty), each file checked against its manifest hash.
+    /// stage/ProductImages (created even when empty).
     /// </summary>
     private static void ExtractValidatedBundle(string file, BackupManifest manifest, string stageDirectory)
     {
         using var archive = ZipFile.OpenRead(file);
         var images = Path.Combine(stageDirectory, "ProductImages");
         Directory.CreateDirectory(images);
-        var targets = manifest.Images.Select(image => (image.ArchivePath, image.Sha256, Target: Path.Combine(images, Path.GetFileName(image.ArchivePath))))
-            .Prepend((manifest.Database.ArchivePath, manifest.Database.Sha256, Path.Combine(stageDirectory, DatabaseEntryName)));
-        foreach (var (name, sha256, target) in targets)
-        {
+        var targets = manifest.Images.Select(image => (image.ArchivePath, Target: Path.Combine(images, Path.GetFileName(image.ArchivePath))))
+            .Prepend((manifest.Database.ArchivePath, Path.Combine(stageDirectory, DatabaseEntryName)));
+        foreach (var (name, target) in targets)
             (archive.GetEntry(name) ?? throw new InvalidDataException($"The backup entry {name} is missing.")).ExtractToFile(target);
-            if (!string.Equals(Sha256(target), sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException($"The backup entry {name} changed after validation.");
-        }
     }
 
     /// <summary>
