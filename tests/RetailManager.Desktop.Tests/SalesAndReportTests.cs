@@ -36,8 +36,10 @@ public sealed class SalesAndReportTests : StoreTestBase
         Assert.True(Store.Sale(Day)!.Locked);
         Assert.Throws<InvalidOperationException>(() => Store.SaveSale(Day, 0, 0, [Line(first, 1)], settings));
         Store.ToggleLock(Day);
+        // A threshold of zero counts as 1: pay is 1 + 10 × 2.
+        settings.Threshold = 0;
         Store.SaveSale(Day, 10, 0, [Line(first, 1)], settings);
-        Assert.Equal(10m, Store.DaySummary(Day)!.GrossSales);
+        Assert.Equal((10m, 21m), (Store.DaySummary(Day)!.GrossSales, Store.DaySummary(Day)!.EmployeePay));
     }
 
     [Fact]

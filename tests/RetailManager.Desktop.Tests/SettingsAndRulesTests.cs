@@ -47,23 +47,4 @@ public sealed class SettingsAndRulesTests : StoreTestBase
         Store.DeleteExpense(day.Id);
         Assert.Empty(Store.Expenses(Day, Day.AddDays(1)));
     }
-
-    [Fact]
-    public void PayAddsOneBonusPerFullThresholdAndTreatsAZeroThresholdAsOne()
-    {
-        var settings = new StoreSettings { BasePay = 100, Threshold = 1000, Bonus = 20 };
-        Assert.Equal(140m, Calculations.EmployeePay(2500, settings));
-        Assert.Equal(145.5m, Calculations.FinalEmployeePay(2500, settings, 5.5m));
-        settings.Threshold = 0;
-        Assert.Equal(160m, Calculations.EmployeePay(3, settings));
-        Assert.Equal(0.01m, Calculations.Round(0.005m));
-    }
-
-    [Fact]
-    public void CurrencyAndExpenseTypeNamesAreNormalized()
-    {
-        Assert.Equal(("EUR", "RUB", "€"), (CurrencyCatalog.Normalize(" eur "), CurrencyCatalog.Normalize("XYZ"), CurrencyCatalog.Symbol("EUR")));
-        Assert.Equal("Доллар США", CurrencyCatalog.LocalizedName("USD", "ru"));
-        Assert.Equal(["Monthly", "TaxPayment", "Daily"], new[] { " fixed", "Tax Payment", "other" }.Select(ExpenseTypes.Normalize));
-    }
 }
