@@ -211,8 +211,8 @@ public partial class SettingsWorkspace : UserControl
 
     private void Reset_Click(object sender, RoutedEventArgs e)
     {
-        // The scope comes from the button's Tag string ("Settings", "Sales", "Products", "Expenses", "Full"); a
-        // Tag that does not parse as ResetScope does nothing.
+        // The scope comes from the button's Tag string ("Settings", "Sales", "Products", "Expenses",
+        // "Full"); a Tag that does not parse as ResetScope does nothing.
         if (DataContext is not MainViewModel vm
             || sender is not Button { Tag: string tag }
             || !Enum.TryParse(tag, out ResetScope scope))

@@ -39,8 +39,8 @@ public sealed record LicenseVerificationResult(
 }
 
 /// <summary>
-/// A token is "v1.&lt;payload&gt;.&lt;signature&gt;": the version marker, the canonical payload bytes
-/// and the ECDSA P-256 SHA-256 signature over them (64 bytes, r then s), both in unpadded
+/// A token is "v1.&lt;payload&gt;.&lt;signature&gt;": the version marker, the canonical payload
+/// bytes and the ECDSA P-256 SHA-256 signature over them (64 bytes, r then s), both in unpadded
 /// base64url.
 /// </summary>
 public static class LicenseTokenParser
