@@ -37,7 +37,7 @@ public static class CategoryTransferService
                 category.ArabicName, category.IconKey, category.Active,
                 CategoryTransferIdentity.IsStable(category.Id) ? category.Id : null)).ToArray();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
-        using var archive = ZipFile.Open(file, ZipArchiveMode.Create);
+        using var archive = new ZipArchive(File.Create(file), ZipArchiveMode.Create);
         WriteJson(archive, "manifest.json", new CategoryTransferManifest(
             Format, Version, "Sellora", DateTime.UtcNow, categories.Length));
         WriteJson(archive, "categories.json", categories);

@@ -55,7 +55,7 @@ public static class ProductTransferService
         }).ToList();
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
-        using var archive = ZipFile.Open(file, ZipArchiveMode.Create);
+        using var archive = new ZipArchive(File.Create(file), ZipArchiveMode.Create);
         WriteJson(archive, "manifest.json", new ProductTransferManifest(Format, Version, "Sellora", DateTime.UtcNow, transferProducts.Count));
         WriteJson(archive, "products.json", transferProducts);
         // This relies on transferProducts keeping the same order as products, so index i refers to

@@ -93,6 +93,8 @@ public sealed class CatalogTests : StoreTestBase
         AddProduct("Milk", category.Id, 3, 4);
         Store.SetProductActive(Store.Products().Single(product => product.Name == "Milk").Id, false);
         var file = Path.Combine(Root, "catalog.selbetix-products");
+        // The user has confirmed replacing a file that is already there.
+        File.WriteAllBytes(file, [1]);
         ProductTransferService.Export(Store, file);
 
         var target = new StoreRepository(Path.Combine(Root, "target"));
@@ -113,6 +115,7 @@ public sealed class CatalogTests : StoreTestBase
     {
         var food = Store.CreateCategory("Food", "Еда", "طعام", "food");
         var file = Path.Combine(Root, "categories.selbetix-categories");
+        File.WriteAllBytes(file, [1]);
         CategoryTransferService.Export(Store, file);
         using var archive = System.IO.Compression.ZipFile.OpenRead(file);
         Assert.Equal(["manifest.json", "categories.json"], archive.Entries.Select(entry => entry.FullName));
