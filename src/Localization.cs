@@ -1647,6 +1647,12 @@ public static class Localization
     }
 
     /// <summary>
+    /// Keys already recovered for a grid column, so a later switch does not search again. Keys are
+    /// typed object so that no WPF type is loaded with this class's static fields.
+    /// </summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, string> HeaderKeys = new();
+
+    /// <summary>
     /// Re-translates DataGrid column headers in every open window, because headers set as plain
     /// text do not follow resource changes.
     /// </summary>
@@ -1666,13 +1672,17 @@ public static class Localization
             // Headers are plain strings, not resource keys, so the key is recovered by searching
             // every language's Languages entries for an exact ordinal match with the current text.
             // The first match in enumeration order wins. If two keys share the same text (for
-            // example the same word in two languages), the first one found is used. Only the
-            // Languages table is searched, so headers taken from the other tables are left as they
-            // are.
-            var key = Languages.SelectMany(language => language.Value).FirstOrDefault(pair => string.Equals(pair.Value, current, StringComparison.Ordinal)).Key;
+            // example the same word in two languages), the first one found is used. The key is
+            // then kept for the column, so two keys that share one Arabic text are not confused
+            // on the next switch. Only the Languages table is searched, so headers taken from the
+            // other tables are left as they are.
+            if (!HeaderKeys.TryGetValue(column, out var key))
+                key = Languages.SelectMany(language => language.Value).FirstOrDefault(pair => string.Equals(pair.Value, current, StringComparison.Ordinal)).Key;
             // Columns whose text matches no key keep their header unchanged. This covers bound or
             // custom header content, whose ToString text is not a translation.
-            if (!string.IsNullOrWhiteSpace(key)) column.Header = T(key);
+            if (string.IsNullOrWhiteSpace(key)) continue;
+            HeaderKeys.AddOrUpdate(column, key);
+            column.Header = T(key);
         }
     }
 
