@@ -57,14 +57,14 @@ public sealed partial class StoreRepository
         decimal rent = 0m, internet = 0m, security = 0m, subscriptions = 0m, other = 0m;
         foreach (Expense expense in Expenses(from, toExclusive).Where(item => item.Type == "Monthly"))
         {
-            // Categories are matched by substring in English, Russian and Arabic, checked in this
-            // order, so the first match wins. Example: "internet security" counts as internet.
-            // Anything unmatched goes to other.
+            // Categories are matched by substring in English, Russian and Arabic ("pos" only as a
+            // whole word), checked in this order, so the first match wins. Example: "internet
+            // security" counts as internet. Anything unmatched goes to other.
             string text = expense.Description.Trim().ToLowerInvariant();
             if (text.Contains("rent") || text.Contains("аренд") || text.Contains("إيجار")) rent += expense.Amount;
             else if (text.Contains("internet") || text.Contains("интернет") || text.Contains("إنترنت")) internet += expense.Amount;
             else if (text.Contains("security") || text.Contains("alarm") || text.Contains("охран") || text.Contains("сигнал") || text.Contains("أمن") || text.Contains("إنذار")) security += expense.Amount;
-            else if (text.Contains("pos") || text.Contains("software") || text.Contains("subscription") || text.Contains("подпис") || text.Contains("программ") || text.Contains("نقاط البيع") || text.Contains("برامج") || text.Contains("اشتراك")) subscriptions += expense.Amount;
+            else if (System.Text.RegularExpressions.Regex.IsMatch(text, @"\bpos\b") || text.Contains("software") || text.Contains("subscription") || text.Contains("подпис") || text.Contains("программ") || text.Contains("نقاط البيع") || text.Contains("برامج") || text.Contains("اشتراك")) subscriptions += expense.Amount;
             else other += expense.Amount;
         }
         rent = Calculations.Round(rent);
