@@ -1043,8 +1043,8 @@ public sealed class MainViewModel : Bindable
                 TotalDiscountAmount,
                 EmployeeBonus,
                 DamagedItems);
-            SalesStatus = Localization.T("SavedSafely");
             LoadSales(); LoadDashboard(); LoadReport();
+            SalesStatus = Localization.T("SavedSafely");
             return true;
         }
         catch (Exception)
