@@ -123,10 +123,9 @@ public sealed partial class StoreRepository
             sales.Cell(row, 1).Style.Fill.BackgroundColor = label == "DailyNetProfit" ? lightBlue : green;
             for (var i = 0; i < days.Count; i++)
             {
-                var day = days[i];
                 // A day with no sales record leaves values null, and every case then falls back to
                 // 0.
-                dailySales.TryGetValue(day, out var values);
+                dailySales.TryGetValue(days[i], out var values);
                 var value = label switch
                 {
                     "OriginalSales" => values?.OriginalSales ?? 0,

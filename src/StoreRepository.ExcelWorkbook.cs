@@ -25,27 +25,27 @@ public sealed partial class StoreRepository
 
             // Row 3 may hold at most one AlternativeName1 and one AlternativeName2 header, and
             // they must appear together or not at all.
-            var mappingColumns = metadata.Row(3).CellsUsed().Where(cell => cell.GetString() == "AlternativeName1").Select(cell => cell.Address.ColumnNumber).ToArray();
-            var mappedNameColumns = metadata.Row(3).CellsUsed().Where(cell => cell.GetString() == "AlternativeName2").Select(cell => cell.Address.ColumnNumber).ToArray();
-            if (mappingColumns.Length > 1 || mappedNameColumns.Length > 1 || mappingColumns.Length != mappedNameColumns.Length)
+            var alternativeName1Columns = metadata.Row(3).CellsUsed().Where(cell => cell.GetString() == "AlternativeName1").Select(cell => cell.Address.ColumnNumber).ToArray();
+            var alternativeName2Columns = metadata.Row(3).CellsUsed().Where(cell => cell.GetString() == "AlternativeName2").Select(cell => cell.Address.ColumnNumber).ToArray();
+            if (alternativeName1Columns.Length > 1 || alternativeName2Columns.Length > 1 || alternativeName1Columns.Length != alternativeName2Columns.Length)
             { warnings.Add(Localization.T("ImportInvalidMetadata")); return []; }
-            bool hasMappings = mappingColumns.Length == 1;
-            int mappingColumn = hasMappings ? mappingColumns[0] : 0;
-            int mappedNameColumn = hasMappings ? mappedNameColumns[0] : 0;
+            bool hasAlternativeNames = alternativeName1Columns.Length == 1;
+            int alternativeName1Column = hasAlternativeNames ? alternativeName1Columns[0] : 0;
+            int alternativeName2Column = hasAlternativeNames ? alternativeName2Columns[0] : 0;
 
-            // Without mapping columns the alternative names stay null, so a column number of 0 is
+            // Without these columns the alternative names stay null, so a column number of 0 is
             // never read.
-            string? Optional(ClosedXML.Excel.IXLRow row, int column) => hasMappings ? row.Cell(column).GetString() : null;
+            string? Optional(ClosedXML.Excel.IXLRow row, int column) => hasAlternativeNames ? row.Cell(column).GetString() : null;
             var lines = new List<ImportSaleLine>();
             // Data starts at row 4; the first row with a bad date or quantity stops the whole
             // read, keeping the lines gathered before it.
             foreach (var row in metadata.RowsUsed().Where(row => row.RowNumber() >= 4))
             {
-                decimal Text(int column) => decimal.Parse(row.Cell(column).GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
+                decimal Number(int column) => decimal.Parse(row.Cell(column).GetString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
                 if (!DateTime.TryParse(row.Cell(1).GetString(), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)) { warnings.Add(Localization.T("ImportInvalidDate")); break; }
                 // Zero is a valid quantity; only negatives and non-integers stop the read.
                 if (!int.TryParse(row.Cell(4).GetString(), out var quantity) || quantity < 0) { warnings.Add(Localization.T("ImportInvalidQuantity")); break; }
-                lines.Add(new ImportSaleLine(date.Date, row.Cell(2).GetString(), row.Cell(3).GetString(), quantity, Text(5), Text(6), Text(7), Text(8), Text(9), Text(10), Text(11), Text(12), Text(13), Text(14), row.Cell(15).GetString()=="1", Optional(row, mappingColumn), Optional(row, mappedNameColumn), hasMappings));
+                lines.Add(new ImportSaleLine(date.Date, row.Cell(2).GetString(), row.Cell(3).GetString(), quantity, Number(5), Number(6), Number(7), Number(8), Number(9), Number(10), Number(11), Number(12), Number(13), Number(14), row.Cell(15).GetString()=="1", Optional(row, alternativeName1Column), Optional(row, alternativeName2Column), hasAlternativeNames));
             }
 
             if (workbook.TryGetWorksheet("RetailManager Import Expenses", out var expenseSheet))

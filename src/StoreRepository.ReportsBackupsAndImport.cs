@@ -99,8 +99,7 @@ public sealed partial class StoreRepository
 
         try
         {
-            string saved = CreateBackup(automatic: true);
-            return new BackupAttemptResult(true, true, saved, null);
+            return new BackupAttemptResult(true, true, CreateBackup(automatic: true), null);
         }
         catch (Exception ex)
         {
@@ -116,8 +115,7 @@ public sealed partial class StoreRepository
 
         try
         {
-            string saved = CreateBackup(automatic: true);
-            return new BackupAttemptResult(true, true, saved, null);
+            return new BackupAttemptResult(true, true, CreateBackup(automatic: true), null);
         }
         catch (Exception ex)
         {
@@ -231,13 +229,13 @@ public sealed partial class StoreRepository
             decimal originalGross = Calculations.Round(valid.Sum(line => (line.Selling - line.Purchase) * line.Quantity));
             // The day's discount comes off both sales and profit. Example: original sales 100,
             // original profit 40, discount 5 gives 95 and 35.
-            decimal gross = Calculations.Round(originalSales - firstLine.Discount);
-            decimal gross2 = Calculations.Round(originalGross - firstLine.Discount);
+            decimal grossSales = Calculations.Round(originalSales - firstLine.Discount);
+            decimal grossProfit = Calculations.Round(originalGross - firstLine.Discount);
             using (SqliteCommand insert = connection.CreateCommand())
             {
                 insert.Transaction = tx;
                 insert.CommandText = "INSERT INTO DailySales(Date,Cash,Card,CardFee,EmployeePay,GrossSales,GrossProfit,DailyExpense,NetProfit,Locked,TotalDiscount,DamageCost,TotalDiscountAmount,OriginalGrossSales,OriginalGrossProfit) VALUES($date,$cash,$card,$fee,$pay,$sales,$gross,$expense,$net,0,'0',$damage,$discount,$originalSales,$originalGross)";
-                foreach ((string key, string value) in new Dictionary<string, string> { ["$date"] = Day(date), ["$cash"] = Money(firstLine.Cash), ["$card"] = Money(firstLine.Card), ["$fee"] = Money(firstLine.CardFee), ["$pay"] = Money(firstLine.EmployeePay), ["$sales"] = Money(gross), ["$gross"] = Money(gross2), ["$expense"] = Money(firstLine.DailyExpense), ["$net"] = Money(firstLine.NetProfit), ["$damage"] = Money(firstLine.DamageCost), ["$discount"] = Money(firstLine.Discount), ["$originalSales"] = Money(originalSales), ["$originalGross"] = Money(originalGross) })
+                foreach ((string key, string value) in new Dictionary<string, string> { ["$date"] = Day(date), ["$cash"] = Money(firstLine.Cash), ["$card"] = Money(firstLine.Card), ["$fee"] = Money(firstLine.CardFee), ["$pay"] = Money(firstLine.EmployeePay), ["$sales"] = Money(grossSales), ["$gross"] = Money(grossProfit), ["$expense"] = Money(firstLine.DailyExpense), ["$net"] = Money(firstLine.NetProfit), ["$damage"] = Money(firstLine.DamageCost), ["$discount"] = Money(firstLine.Discount), ["$originalSales"] = Money(originalSales), ["$originalGross"] = Money(originalGross) })
                     insert.Parameters.AddWithValue(key, value);
                 insert.ExecuteNonQuery();
             }

@@ -80,7 +80,7 @@ public sealed partial class StoreRepository
             if(journal.Phase==RestoreJournalPhase.Committed)
             {
                 ValidateGeneration(DatabasePath,ProductImagesFolder,journal.Candidate);
-                FinishCommittedCleanup(paths);
+                FinishRestoreCleanup(paths);
                 return new(RestoreRecoveryResultKind.CommittedCandidateRecovered);
             }
             RecoverOriginalGeneration(journal,paths);
@@ -103,7 +103,7 @@ public sealed partial class StoreRepository
             var journal=JsonSerializer.Deserialize<RestoreJournal>(File.ReadAllText(RestoreJournalPath),RestoreJournalJson) ?? throw new InvalidDataException();
             // Only format version 1 with a real id, a UTC timestamp and both database hashes is
             // accepted. Anything else is treated as a journal that cannot be trusted.
-            if(journal.FormatVersion!=1 || journal.TransactionId==Guid.Empty || journal.CreatedAtUtc.Kind!=DateTimeKind.Utc || journal.Original==null || journal.Candidate==null || string.IsNullOrWhiteSpace(journal.Original.DatabaseSha256) || string.IsNullOrWhiteSpace(journal.Candidate.DatabaseSha256)) throw new InvalidDataException();
+            if(journal.FormatVersion!=RestoreJournalFormatVersion || journal.TransactionId==Guid.Empty || journal.CreatedAtUtc.Kind!=DateTimeKind.Utc || journal.Original==null || journal.Candidate==null || string.IsNullOrWhiteSpace(journal.Original.DatabaseSha256) || string.IsNullOrWhiteSpace(journal.Candidate.DatabaseSha256)) throw new InvalidDataException();
             JournalPaths(journal); return journal;
         }
         catch(Exception error){throw new RestoreRecoveryRequiredException(error);}
@@ -163,7 +163,7 @@ public sealed partial class StoreRepository
         if(liveOriginal)
         {
             ValidateGeneration(DatabasePath,ProductImagesFolder,journal.Original);
-            Advance(journal,RestoreJournalPhase.RolledBack); FinishCommittedCleanup(paths); return;
+            Advance(journal,RestoreJournalPhase.RolledBack); FinishRestoreCleanup(paths); return;
         }
         var rollbackDatabase=Path.Combine(paths.Rollback,"retailmanager.db");
         var rollbackImages=Path.Combine(paths.Rollback,"ProductImages");
@@ -190,9 +190,9 @@ public sealed partial class StoreRepository
         // An original with no images folder is valid when it references no images, but the live
         // folder must still exist for later imports.
         if(!Directory.Exists(ProductImagesFolder))Directory.CreateDirectory(ProductImagesFolder);
-        ValidateGeneration(DatabasePath,ProductImagesFolder,journal.Original); Advance(journal,RestoreJournalPhase.RolledBack); FinishCommittedCleanup(paths);
+        ValidateGeneration(DatabasePath,ProductImagesFolder,journal.Original); Advance(journal,RestoreJournalPhase.RolledBack); FinishRestoreCleanup(paths);
     }
-    private void FinishCommittedCleanup((string Transaction,string Stage,string Rollback,string Quarantine) paths)
+    private void FinishRestoreCleanup((string Transaction,string Stage,string Rollback,string Quarantine) paths)
     {
         // If the transaction folder cannot be deleted, the journal is kept on purpose. The next
         // start then finds it and repeats recovery instead of leaving an orphaned folder.
@@ -205,10 +205,10 @@ public sealed partial class StoreRepository
     }
     private RestoreResult RestoreFullBackupCore(string file,Action<string>? legacyFault,Action<RestoreFaultPoint>? fault)
     {
-        var manifest=ValidateFullBackup(file); var id=Guid.NewGuid();
+        var manifest=ValidateFullBackup(file);
         // The empty evidence here is only a placeholder. It is replaced at the prepare step before
         // the journal is first written to disk.
-        var journal=new RestoreJournal(1,id,DateTime.UtcNow,RestoreJournalPhase.Prepared,true,Sha256(file),new(string.Empty,[]),new(string.Empty,[]));
+        var journal=new RestoreJournal(RestoreJournalFormatVersion,Guid.NewGuid(),DateTime.UtcNow,RestoreJournalPhase.Prepared,true,Sha256(file),new(string.Empty,[]),new(string.Empty,[]));
         var paths=JournalPaths(journal);
         try
         {
@@ -218,8 +218,7 @@ public sealed partial class StoreRepository
             ValidateDatabaseSnapshot(stagedDatabase,ReadSchemaVersion(stagedDatabase));
             // Original evidence is captured from the live files before anything moves, so that
             // recovery can later recognise the original wherever it ends up.
-            var prepared=journal with{Original=GenerationEvidence(DatabasePath,ProductImagesFolder),Candidate=GenerationEvidence(stagedDatabase,stagedImages)};
-            return InstallStagedGeneration(prepared,legacyFault,fault);
+            return InstallStagedGeneration(journal with{Original=GenerationEvidence(DatabasePath,ProductImagesFolder),Candidate=GenerationEvidence(stagedDatabase,stagedImages)},legacyFault,fault);
         }
         catch(RestoreInterruptionException){throw;}
         catch(FullRestoreException){throw;}
@@ -255,7 +254,7 @@ public sealed partial class StoreRepository
             journal=Advance(journal,RestoreJournalPhase.Committed);if(fault!=null)fault(RestoreFaultPoint.Committed);
             // HasMeaningfulChanges is cleared because the live data now equals the restored
             // backup. A failure during cleanup does not undo the commit.
-            HasMeaningfulChanges=false; if(fault!=null)fault(RestoreFaultPoint.Cleanup);FinishCommittedCleanup(paths);
+            HasMeaningfulChanges=false; if(fault!=null)fault(RestoreFaultPoint.Cleanup);FinishRestoreCleanup(paths);
             return new RestoreResult(false);
         }
         catch(RestoreInterruptionException){throw;}
@@ -272,10 +271,9 @@ public sealed partial class StoreRepository
         }
         try
         {
-            var recovered=RecoverInterruptedRestore();
             // This throws in every case. The flag tells the caller whether manual recovery is
             // still needed.
-            throw new FullRestoreException(recovered.Kind==RestoreRecoveryResultKind.RecoveryRequired,error);
+            throw new FullRestoreException(RecoverInterruptedRestore().Kind==RestoreRecoveryResultKind.RecoveryRequired,error);
         }
         catch(RestoreRecoveryRequiredException recoveryError)
         {
