@@ -213,7 +213,7 @@ public sealed class MainViewModel : Bindable
     public string AccentColor => Settings.AccentColor;
     public bool IsPasswordProtectionEnabled => !string.IsNullOrWhiteSpace(repository.PasswordMetadata());
     public string PasswordProtectionStatus => Localization.T(IsPasswordProtectionEnabled ? "PasswordProtectionEnabled" : "PasswordProtectionDisabled");
-    public string PasswordSetupNote => string.Format(Localization.T("PasswordSetupNote"), 8);
+    public string PasswordSetupNote => string.Format(Localization.T("PasswordSetupNote"), PasswordProtection.MinimumLength);
 
     public bool VerifyPassword(string password)
         => PasswordProtection.Verify(password, repository.PasswordMetadata());
@@ -509,8 +509,8 @@ public sealed class MainViewModel : Bindable
             if (!Directory.Exists(repository.BackupFolder)) return Localization.T("NoBackupYet");
             // Uses the newest modification time of any .db file in the backup folder. This can
             // differ from LatestBackupFileName, which comes from the repository's list.
-            var files = Directory.GetFiles(repository.BackupFolder, "*.db").Select(File.GetLastWriteTime).OrderByDescending(value => value).FirstOrDefault();
-            return files == default ? Localization.T("NoBackupYet") : files.ToString("g", CultureInfo.CurrentCulture);
+            var latestWriteTime = Directory.GetFiles(repository.BackupFolder, "*.db").Select(File.GetLastWriteTime).OrderByDescending(value => value).FirstOrDefault();
+            return latestWriteTime == default ? Localization.T("NoBackupYet") : latestWriteTime.ToString("g", CultureInfo.CurrentCulture);
         }
     }
     public string LatestBackupFileName => repository.RecentBackups().FirstOrDefault()?.FileName ?? Localization.T("NoBackupYet");
