@@ -70,7 +70,7 @@ public sealed class DashboardDateConverter : IValueConverter, IMultiValueConvert
 		=> Binding.DoNothing;
 
 	public object?[]? ConvertBack(object? value, Type[] targetTypes, object? parameter, CultureInfo culture)
-		=> targetTypes.Select(_ => Binding.DoNothing as object).ToArray();
+		=> targetTypes.Select(_ => Binding.DoNothing).ToArray();
 }
 
 public sealed class NegativeNumberConverter : IValueConverter

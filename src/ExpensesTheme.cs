@@ -172,11 +172,11 @@ public static class ExpensesTheme
         string accent,
         string resolvedTheme)
     {
-        // A null accent defaults to "Blue"; Item1 is used for the light theme and Item2 for the
+        // A null accent defaults to "Blue"; Light is used for the light theme and Dark for the
         // dark theme.
         var colors = AccentCatalog.Colors(accent ?? "Blue");
         var dark = resolvedTheme == "Dark";
-        scope.Resources["Expenses.Accent"] = Brush(dark ? colors.Item2 : colors.Item1);
+        scope.Resources["Expenses.Accent"] = Brush(dark ? colors.Dark : colors.Light);
         scope.Resources["Expenses.OnAccent"] = Brush(dark ? "#111B2A" : "#FFFFFF");
     }
 

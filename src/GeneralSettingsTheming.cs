@@ -66,9 +66,8 @@ public static class ThemeResolver
                 @"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
 
             // A missing key or value defaults to 1, meaning light.
-            var value = key?.GetValue("AppsUseLightTheme", 1);
             // Only a stored 0 means the OS asks apps to use dark mode.
-            return Convert.ToInt32(value) == 0;
+            return Convert.ToInt32(key?.GetValue("AppsUseLightTheme", 1)) == 0;
         }
         catch
         {

@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Media;
-using WindowsApp = System.Windows.Application;
 
 namespace RetailManager.Desktop;
 
@@ -1628,7 +1627,7 @@ public static class Localization
         System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = culture;
 	        // Without a running WPF Application (for example in a non-UI host), the culture is
 	        // still applied, but resources and headers are not touched.
-	        if (WindowsApp.Current is null) return;
+	        if (Application.Current is null) return;
 	        // Resources are written in this Concat order, and each assignment overwrites the
 	        // previous value for the same key. Later tables therefore take precedence in XAML:
 	        // licensing over lifecycle, over hygiene, over category transfer, over Languages. This
@@ -1639,11 +1638,11 @@ public static class Localization
             .Concat(DataHygieneTexts[CurrentLanguage])
             .Concat(DataLifecycleTexts[CurrentLanguage])
             .Concat(RetailManager.Desktop.Licensing.LicensingLocalization.For(CurrentLanguage))
-        ) WindowsApp.Current.Resources[pair.Key] = pair.Value;
+        ) Application.Current.Resources[pair.Key] = pair.Value;
         // The header refresh is queued with BeginInvoke rather than called directly, so it runs
         // after the current dispatcher work and the resource writes above. Headers are then
         // re-read once the windows have processed the change.
-        WindowsApp.Current.Dispatcher.BeginInvoke((Action)RefreshDataGridHeaders);
+        Application.Current.Dispatcher.BeginInvoke(RefreshDataGridHeaders);
     }
 
     /// <summary>
@@ -1660,8 +1659,8 @@ public static class Localization
     {
         // This can run after the application has shut down, since it is queued on the dispatcher.
         // In that case there is nothing to update.
-        if (WindowsApp.Current is null) return;
-        foreach (var window in WindowsApp.Current.Windows.OfType<Window>())
+        if (Application.Current is null) return;
+        foreach (var window in Application.Current.Windows.OfType<Window>())
         foreach (var grid in Descendants<DataGrid>(window))
         foreach (var column in grid.Columns)
         {

@@ -19,10 +19,10 @@ public partial class MainWindow : Window
         DataContext = viewModel;
         // The lock request is re-raised with the window as sender, so listeners subscribe on the
         // window and not on the workspace.
-        SecurityWorkspace.LockAppRequested += (_, e) => LockRequested?.Invoke(this, e);
+        SettingsPage.LockAppRequested += (_, e) => LockRequested?.Invoke(this, e);
         // Licensing is configured only when a workflow is supplied. The parameter is optional.
         if (licensingWorkflow is not null)
-            SecurityWorkspace.ConfigureLicensing(licensingWorkflow);
+            SettingsPage.ConfigureLicensing(licensingWorkflow);
         viewModel.UnsavedSalesNavigationRequested += ViewModel_UnsavedSalesNavigationRequested;
         Closing += MainWindow_Closing;
     }

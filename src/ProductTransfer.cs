@@ -98,7 +98,7 @@ public static class ProductTransferService
             var images = new Dictionary<string, byte[]>(StringComparer.Ordinal);
             foreach (var product in products)
             {
-                if (!EntityNamePolicy.IsProductNameValid(product.Name) || (ProductTransferService.NormalizeAlternativeName(product.AlternativeName1)?.Length ?? 0) > 120 || (ProductTransferService.NormalizeAlternativeName(product.AlternativeName2)?.Length ?? 0) > 120 || product.Category is null
+                if (!EntityNamePolicy.IsProductNameValid(product.Name) || (ProductTransferService.NormalizeAlternativeName(product.AlternativeName1)?.Length ?? 0) > EntityNamePolicy.ProductNameMaximumLength || (ProductTransferService.NormalizeAlternativeName(product.AlternativeName2)?.Length ?? 0) > EntityNamePolicy.ProductNameMaximumLength || product.Category is null
                     || !EntityNamePolicy.IsCategoryNameValid(product.Category.EnglishName)
                     || !EntityNamePolicy.IsCategoryNameValid(product.Category.RussianName)
                     || !EntityNamePolicy.IsCategoryNameValid(product.Category.ArabicName)

@@ -52,8 +52,7 @@ public static class SalesEntryTheme
     static void OnAccentChanged(DependencyObject element, DependencyPropertyChangedEventArgs args)
     {
         if (element is not FrameworkElement scope) return;
-        var systemUsesDark = ThemeResolver.SystemUsesDark();
-        ApplyAccent(scope, GetAccent(scope), ThemeResolver.Resolve(GetMode(scope), systemUsesDark));
+        ApplyAccent(scope, GetAccent(scope), ThemeResolver.Resolve(GetMode(scope), ThemeResolver.SystemUsesDark()));
     }
 
     static void OnLoaded(object sender, RoutedEventArgs args)
@@ -138,7 +137,7 @@ public static class SalesEntryTheme
         var colors = AccentCatalog.Colors(accent ?? "Blue");
         // Accent brushes are set on the scope's own resources, so they take precedence over
         // same-named keys in its merged theme dictionaries.
-        scope.Resources["Sales.Accent"] = Brush(resolvedTheme == "Dark" ? colors.Item2 : colors.Item1);
+        scope.Resources["Sales.Accent"] = Brush(resolvedTheme == "Dark" ? colors.Dark : colors.Light);
         scope.Resources["Sales.OnAccent"] = Brush(resolvedTheme == "Dark" ? "#111B2A" : "#FFFFFF");
     }
     static System.Windows.Media.SolidColorBrush Brush(string value)

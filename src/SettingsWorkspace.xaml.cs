@@ -122,11 +122,7 @@ public partial class SettingsWorkspace : UserControl
             // the import matches what the preview showed.
             var transferPackage = vm.ReadProductTransfer(dialog.FileName);
 
-            var preview = vm.PreviewProductTransfer(
-                transferPackage
-            );
-
-            var previewDialog = new ProductTransferPreviewDialog(preview, vm)
+            var previewDialog = new ProductTransferPreviewDialog(vm.PreviewProductTransfer(transferPackage), vm)
             {
                 Owner = Window.GetWindow(this)
             };
