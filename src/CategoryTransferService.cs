@@ -133,7 +133,7 @@ public static class CategoryTransferService
     {
         // The declared count must equal the records actually read, so a truncated or padded
         // categories entry is refused.
-        if (manifest is null || manifest.Format != Format || manifest.FormatVersion is not (1 or 2) ||
+        if (manifest is null || manifest.Format != Format || manifest.FormatVersion is not (1 or Version) ||
             manifest.CategoryCount != categories.Count) throw Unsupported();
         var ids = new HashSet<string>(StringComparer.Ordinal);
         var transferIds = new HashSet<string>(StringComparer.Ordinal);

@@ -171,14 +171,14 @@ public static class ProductTransferService
 
     private static void WriteJson<T>(ZipArchive archive, string name, T value)
     {
-        using var stream = new StreamWriter(archive.CreateEntry(name).Open());
-        stream.Write(JsonSerializer.Serialize(value, Json));
+        using var writer = new StreamWriter(archive.CreateEntry(name).Open());
+        writer.Write(JsonSerializer.Serialize(value, Json));
     }
 
     private static T ReadJson<T>(ZipArchive archive, string name)
     {
-        using var stream = new StreamReader((archive.GetEntry(name) ?? throw new InvalidDataException(Localization.T("ProductTransferInvalidPackage"))).Open());
-        return JsonSerializer.Deserialize<T>(stream.ReadToEnd(), Json)!;
+        using var reader = new StreamReader((archive.GetEntry(name) ?? throw new InvalidDataException(Localization.T("ProductTransferInvalidPackage"))).Open());
+        return JsonSerializer.Deserialize<T>(reader.ReadToEnd(), Json)!;
     }
 
     private static bool IsSafeArchivePath(string path) => !string.IsNullOrWhiteSpace(path) && path.IndexOf('\\') < 0 && !path.StartsWith('/') && !path.Contains(':') && path.Split('/').All(part => part is not "" and not "." and not "..");

@@ -323,7 +323,7 @@ public sealed partial class StoreRepository
         summary.Range(row, 1, row, 5).Style.Fill.BackgroundColor = orange;
         summary.Range(row, 1, row, 5).Style.Font.SetBold();
         row++;
-        var damageHeader = row;
+        var damageHeaderRow = row;
         foreach (var header in new[] { (1, "Date"), (2, "Product"), (3, "DamagedQuantity"), (4, "PurchaseCostUnit"), (5, "TotalLoss") })
             summary.Cell(row, header.Item1).Value = T(language, header.Item2);
         summary.Range(row, 1, row, 5).Style.Fill.BackgroundColor = bandColor;
@@ -345,10 +345,10 @@ public sealed partial class StoreRepository
             summary.Range(row, 1, row, 5).Merge();
             row++;
         }
-        summary.Range(damageHeader, 1, row - 1, 5).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-        summary.Range(damageHeader, 1, row - 1, 5).Style.Border.InsideBorder = XLBorderStyleValues.Hair;
+        summary.Range(damageHeaderRow, 1, row - 1, 5).Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
+        summary.Range(damageHeaderRow, 1, row - 1, 5).Style.Border.InsideBorder = XLBorderStyleValues.Hair;
         // The money format covers only the unit cost and total loss columns; quantity stays plain.
-        summary.Range(damageHeader + 1, 4, row - 1, 5).Style.NumberFormat.Format = money;
+        summary.Range(damageHeaderRow + 1, 4, row - 1, 5).Style.NumberFormat.Format = money;
         summary.SheetView.FreezeRows(4);
         summary.Column(1).Width = 32;
         summary.Column(2).Width = 34;

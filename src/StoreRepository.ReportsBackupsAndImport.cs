@@ -20,8 +20,8 @@ public sealed partial class StoreRepository
         var dailyExpenses = ExpenseTotal(from, toExclusive, "Daily");
         // Monthly fixed costs only count when the range is exactly one calendar month, first day
         // to first day of the next. A Monthly report over any other span shows zero for them.
-        bool firstToSecondMonth = from.Date == new DateTime(from.Year, from.Month, 1) && toExclusive.Date == new DateTime(from.Year, from.Month, 1).AddMonths(1);
-        var monthlyExpenses = periodKind == ReportPeriodKind.Monthly && firstToSecondMonth ? ExpenseTotal(from, toExclusive, "Monthly") : 0m;
+        bool wholeCalendarMonth = from.Date == new DateTime(from.Year, from.Month, 1) && toExclusive.Date == new DateTime(from.Year, from.Month, 1).AddMonths(1);
+        var monthlyExpenses = periodKind == ReportPeriodKind.Monthly && wholeCalendarMonth ? ExpenseTotal(from, toExclusive, "Monthly") : 0m;
         var taxPayments = ExpenseTotal(from, toExclusive, "TaxPayment");
         var taxReserve = periodKind == ReportPeriodKind.Monthly ? TaxReserveForRange(from, toExclusive, settings) : 0m;
         var totalDiscounts = Calculations.Round(days.Sum(day => day.TotalDiscounts));
@@ -89,7 +89,7 @@ public sealed partial class StoreRepository
         // At most one automatic backup per local calendar day, judged by files already in the
         // backup folder. The first result value shows whether an attempt was made and the second
         // whether it succeeded.
-        if (Directory.Exists(BackupFolder) && Directory.GetFiles(BackupFolder, $"Auto_{DateTime.Now:yyyyMMdd}_*.selbetix-backup").Length > 0)
+        if (Directory.Exists(BackupFolder) && Directory.GetFiles(BackupFolder, $"Auto_{DateTime.Now:yyyyMMdd}_*{BackupExtension}").Length > 0)
             return new BackupAttemptResult(false, false, null, null);
 
         // Nothing is backed up when there are neither new changes nor stored data, so an empty
@@ -226,16 +226,16 @@ public sealed partial class StoreRepository
             // revenue 30 and profit 12.
             var valid = dayLines.Where(line => !string.IsNullOrWhiteSpace(line.Name) && line.Quantity > 0).ToList();
             decimal originalSales = Calculations.Round(valid.Sum(line => line.Selling * line.Quantity));
-            decimal originalGross = Calculations.Round(valid.Sum(line => (line.Selling - line.Purchase) * line.Quantity));
+            decimal originalGrossProfit = Calculations.Round(valid.Sum(line => (line.Selling - line.Purchase) * line.Quantity));
             // The day's discount comes off both sales and profit. Example: original sales 100,
             // original profit 40, discount 5 gives 95 and 35.
             decimal grossSales = Calculations.Round(originalSales - firstLine.Discount);
-            decimal grossProfit = Calculations.Round(originalGross - firstLine.Discount);
+            decimal grossProfit = Calculations.Round(originalGrossProfit - firstLine.Discount);
             using (SqliteCommand insert = connection.CreateCommand())
             {
                 insert.Transaction = tx;
                 insert.CommandText = "INSERT INTO DailySales(Date,Cash,Card,CardFee,EmployeePay,GrossSales,GrossProfit,DailyExpense,NetProfit,Locked,TotalDiscount,DamageCost,TotalDiscountAmount,OriginalGrossSales,OriginalGrossProfit) VALUES($date,$cash,$card,$fee,$pay,$sales,$gross,$expense,$net,0,'0',$damage,$discount,$originalSales,$originalGross)";
-                foreach ((string key, string value) in new Dictionary<string, string> { ["$date"] = Day(date), ["$cash"] = Money(firstLine.Cash), ["$card"] = Money(firstLine.Card), ["$fee"] = Money(firstLine.CardFee), ["$pay"] = Money(firstLine.EmployeePay), ["$sales"] = Money(grossSales), ["$gross"] = Money(grossProfit), ["$expense"] = Money(firstLine.DailyExpense), ["$net"] = Money(firstLine.NetProfit), ["$damage"] = Money(firstLine.DamageCost), ["$discount"] = Money(firstLine.Discount), ["$originalSales"] = Money(originalSales), ["$originalGross"] = Money(originalGross) })
+                foreach ((string key, string value) in new Dictionary<string, string> { ["$date"] = Day(date), ["$cash"] = Money(firstLine.Cash), ["$card"] = Money(firstLine.Card), ["$fee"] = Money(firstLine.CardFee), ["$pay"] = Money(firstLine.EmployeePay), ["$sales"] = Money(grossSales), ["$gross"] = Money(grossProfit), ["$expense"] = Money(firstLine.DailyExpense), ["$net"] = Money(firstLine.NetProfit), ["$damage"] = Money(firstLine.DamageCost), ["$discount"] = Money(firstLine.Discount), ["$originalSales"] = Money(originalSales), ["$originalGross"] = Money(originalGrossProfit) })
                     insert.Parameters.AddWithValue(key, value);
                 insert.ExecuteNonQuery();
             }

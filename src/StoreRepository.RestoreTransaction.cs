@@ -148,11 +148,11 @@ public sealed partial class StoreRepository
     {
         if(!MatchesDatabase(database,evidence)||!MatchesImages(imagesFolder,evidence))throw new RestoreRecoveryRequiredException();
         ValidateDatabaseSnapshot(database,ReadSchemaVersion(database));
-        var actual=ReadImageInventory(database,true,imagesFolder).Select(image=>(image.FileName,image.ProductIds.Order().ToArray())).OrderBy(image=>image.FileName,StringComparer.OrdinalIgnoreCase).ToArray();
-        var expected=evidence.Images.Select(image=>(image.FileName,image.ProductIds.Order().ToArray())).OrderBy(image=>image.FileName,StringComparer.OrdinalIgnoreCase).ToArray();
+        var actual=ReadImageInventory(database,true,imagesFolder).Select(image=>(image.FileName,ProductIds:image.ProductIds.Order().ToArray())).OrderBy(image=>image.FileName,StringComparer.OrdinalIgnoreCase).ToArray();
+        var expected=evidence.Images.Select(image=>(image.FileName,ProductIds:image.ProductIds.Order().ToArray())).OrderBy(image=>image.FileName,StringComparer.OrdinalIgnoreCase).ToArray();
         // Beyond the file hashes, each image must be referenced by exactly the same sorted set of
         // product ids that was recorded.
-        if(actual.Length!=expected.Length||actual.Where((image,index)=>!string.Equals(image.FileName,expected[index].FileName,StringComparison.OrdinalIgnoreCase)||!image.Item2.SequenceEqual(expected[index].Item2)).Any())throw new RestoreRecoveryRequiredException();
+        if(actual.Length!=expected.Length||actual.Where((image,index)=>!string.Equals(image.FileName,expected[index].FileName,StringComparison.OrdinalIgnoreCase)||!image.ProductIds.SequenceEqual(expected[index].ProductIds)).Any())throw new RestoreRecoveryRequiredException();
     }
     private void RecoverOriginalGeneration(RestoreJournal journal,(string Transaction,string Stage,string Rollback,string Quarantine) paths)
     {
@@ -213,7 +213,7 @@ public sealed partial class StoreRepository
         try
         {
             Directory.CreateDirectory(paths.Stage);ExtractValidatedBundle(file,manifest,paths.Stage);
-            var stagedDatabase=Path.Combine(paths.Stage,"retailmanager.db");var stagedImages=Path.Combine(paths.Stage,"ProductImages");
+            var stagedDatabase=Path.Combine(paths.Stage,DatabaseEntryName);var stagedImages=Path.Combine(paths.Stage,"ProductImages");
             RewriteStagedImagePaths(stagedDatabase,ProductImagesFolder,manifest);DatabaseSchema.Initialize(stagedDatabase);
             ValidateDatabaseSnapshot(stagedDatabase,ReadSchemaVersion(stagedDatabase));
             // Original evidence is captured from the live files before anything moves, so that
@@ -241,7 +241,7 @@ public sealed partial class StoreRepository
             journal=Advance(journal,RestoreJournalPhase.MovingOriginalImages);
             if(journal.SwapsImages&&Directory.Exists(ProductImagesFolder))Directory.Move(ProductImagesFolder,Path.Combine(paths.Rollback,"ProductImages"));
             journal=Advance(journal,RestoreJournalPhase.OriginalImagesPreserved);if(legacyFault!=null)legacyFault("live-state-moved");if(fault!=null)fault(RestoreFaultPoint.OriginalImagesPreserved);
-            journal=Advance(journal,RestoreJournalPhase.InstallingCandidateDatabase);File.Move(Path.Combine(paths.Stage,"retailmanager.db"),DatabasePath);
+            journal=Advance(journal,RestoreJournalPhase.InstallingCandidateDatabase);File.Move(Path.Combine(paths.Stage,DatabaseEntryName),DatabasePath);
             journal=Advance(journal,RestoreJournalPhase.CandidateDatabaseInstalled);if(fault!=null)fault(RestoreFaultPoint.CandidateDatabaseInstalled);
             if(journal.SwapsImages)
             {

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using RetailManager.Desktop;
 
 namespace RetailManager.Desktop;
 
@@ -212,10 +211,10 @@ WHERE Date=$date";
         // The whole discount comes off both sales and profit. For example, lines totalling 100
         // with 30 profit and a discount of 10 give sales 90 and gross profit 20.
         decimal salesAmount = Calculations.Round(originalSalesAmount - normalizedDiscount);
-        decimal originalGrossAmount = Calculations.Round(normalized.Sum(line => line.TotalProfit));
+        decimal originalGrossProfit = Calculations.Round(normalized.Sum(line => line.TotalProfit));
         // Gross profit can go negative when the discount exceeds line profit; nothing here
         // prevents it.
-        decimal grossAmount = Calculations.Round(originalGrossAmount - normalizedDiscount);
+        decimal grossProfit = Calculations.Round(originalGrossProfit - normalizedDiscount);
         decimal damageCost = Calculations.Round(damages.Sum(item => item.TotalDamageCost));
         decimal fee = Calculations.CardFee(card, settings.CardFeePercent);
         decimal normalizedBonus = Calculations.Round(employeeBonus);
@@ -224,7 +223,7 @@ WHERE Date=$date";
         // written between this read and the commit is not reflected until the next save or expense
         // change.
         decimal expense = DailyExpenses(date);
-        decimal net = Calculations.DailyNet(grossAmount, pay, fee, expense, damageCost);
+        decimal net = Calculations.DailyNet(grossProfit, pay, fee, expense, damageCost);
         using var connection = Open(); using var transaction = connection.BeginTransaction();
         using var check = connection.CreateCommand(); check.Transaction = transaction;
         check.CommandText = "SELECT Locked FROM DailySales WHERE Date=$date";
@@ -243,9 +242,9 @@ VALUES($date,$cash,$card,$fee,$pay,$bonus,$sales,$gross,$expense,$net,0,'0',$dam
 ON CONFLICT(Date) DO UPDATE SET Cash=$cash,Card=$card,CardFee=$fee,EmployeePay=$pay,EmployeeBonus=$bonus,GrossSales=$sales,GrossProfit=$gross,DailyExpense=$expense,NetProfit=$net,DamageCost=$damage,TotalDiscountAmount=$discount,OriginalGrossSales=$originalSales,OriginalGrossProfit=$originalGross";
             foreach (var (key, value) in new Dictionary<string, string> {
                 ["$date"] = Day(date), ["$cash"] = Money(cash), ["$card"] = Money(card), ["$fee"] = Money(fee),
-                ["$pay"] = Money(pay), ["$bonus"] = Money(normalizedBonus), ["$sales"] = Money(salesAmount), ["$gross"] = Money(grossAmount),
+                ["$pay"] = Money(pay), ["$bonus"] = Money(normalizedBonus), ["$sales"] = Money(salesAmount), ["$gross"] = Money(grossProfit),
                 ["$expense"] = Money(expense), ["$net"] = Money(net), ["$discount"] = Money(normalizedDiscount),
-                ["$originalSales"] = Money(originalSalesAmount), ["$originalGross"] = Money(originalGrossAmount),
+                ["$originalSales"] = Money(originalSalesAmount), ["$originalGross"] = Money(originalGrossProfit),
                 ["$damage"] = Money(damageCost) })
                 daily.Parameters.AddWithValue(key, value);
             daily.ExecuteNonQuery();
@@ -376,17 +375,17 @@ FROM SaleItems WHERE SalesDate >= $from AND SalesDate < $to ORDER BY Name,SalesD
         while (reader.Read())
         {
             var date = DateTime.ParseExact(reader.GetString(0), "yyyy-MM-dd", CultureInfo.InvariantCulture);
-            var product = reader.GetInt32(1); var name = reader.GetString(2); var quantity = reader.GetInt32(3);
+            var productId = reader.GetInt32(1); var name = reader.GetString(2); var quantity = reader.GetInt32(3);
             var revenue = Decimal(reader[4]); var profit = Decimal(reader[5]);
             // The tuple is a value type, so the edited copy must be stored back in the dictionary
             // below, or the totals would be lost.
-            if (!products.TryGetValue(product, out var row)) row = (name, [], 0, 0, 0);
+            if (!products.TryGetValue(productId, out var row)) row = (name, [], 0, 0, 0);
             // Several rows for one product on one day are summed into that day's quantity. Because
             // rows arrive ordered by Name, the name kept is the last one in that order when a
             // product appears under more than one name.
             row.Name = name; row.Days[date] = row.Days.GetValueOrDefault(date) + quantity;
             row.Quantity += quantity; row.Sales += revenue; row.Profit += profit;
-            products[product] = row;
+            products[productId] = row;
         }
         // Sales and profit are summed unrounded and rounded once per product, so per-row rounding
         // drift does not accumulate.
