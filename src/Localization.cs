@@ -1561,23 +1561,23 @@ public static class Localization
     /// Maps a language to the culture name used only for date presentation: Arabic uses ar-EG,
     /// Russian ru-RU, and everything else en-US.
     /// </summary>
-    public static string DatePresentationLanguage(string? value = null)
-        => NormalizeLanguage(value ?? CurrentLanguage) switch
+    public static string DatePresentationLanguage(string? language = null)
+        => NormalizeLanguage(language ?? CurrentLanguage) switch
     {
         "ar" => "ar-EG",
         "ru" => "ru-RU",
         _ => "en-US"
     };
 
-    public static System.Globalization.CultureInfo DatePresentationCulture(string? value = null)
+    public static System.Globalization.CultureInfo DatePresentationCulture(string? language = null)
     {
-        var language = NormalizeLanguage(value ?? CurrentLanguage);
+        var normalized = NormalizeLanguage(language ?? CurrentLanguage);
         // GetCultureInfo returns a shared read-only instance. The clone is what makes the calendar
         // and pattern changes below legal, and keeps them from leaking into other users of that
         // culture.
         var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo
-            .GetCultureInfo(DatePresentationLanguage(language)).Clone();
-        if (language == "ar")
+            .GetCultureInfo(DatePresentationLanguage(normalized)).Clone();
+        if (normalized == "ar")
         {
             // Arabic forces the Gregorian calendar and a fixed day/month/year layout, so dates
             // read the same way in all three languages. For example, 5 March 2024 becomes
@@ -1727,7 +1727,7 @@ public static class Localization
     public static string T(string key)
         => RetailManager.Desktop.Licensing.LicensingLocalization.For(CurrentLanguage).TryGetValue(key, out var licensing) ? licensing
             : DataLifecycleTexts[CurrentLanguage].TryGetValue(key, out var lifecycle) ? lifecycle
-            : DataHygieneTexts[CurrentLanguage].TryGetValue(key, out var value) ? value
+            : DataHygieneTexts[CurrentLanguage].TryGetValue(key, out var hygiene) ? hygiene
             : CategoryTransferTexts[CurrentLanguage].TryGetValue(key, out var transfer) ? transfer
             : Languages[CurrentLanguage].TryGetValue(key, out var translated) ? translated
             : DataLifecycleTexts["en"].GetValueOrDefault(key, DataHygieneTexts["en"].GetValueOrDefault(key, CategoryTransferTexts["en"].GetValueOrDefault(key, Languages["en"].GetValueOrDefault(key, key))));
@@ -1742,7 +1742,7 @@ public static class Localization
         var normalized = NormalizeLanguage(language);
         return RetailManager.Desktop.Licensing.LicensingLocalization.For(normalized).TryGetValue(key, out var licensing) ? licensing
             : DataLifecycleTexts[normalized].TryGetValue(key, out var lifecycle) ? lifecycle
-            : DataHygieneTexts[normalized].TryGetValue(key, out var value) ? value
+            : DataHygieneTexts[normalized].TryGetValue(key, out var hygiene) ? hygiene
             : CategoryTransferTexts[normalized].TryGetValue(key, out var transfer) ? transfer
             : Languages[normalized].TryGetValue(key, out var translated) ? translated
             : DataLifecycleTexts["en"].GetValueOrDefault(key, DataHygieneTexts["en"].GetValueOrDefault(key, CategoryTransferTexts["en"].GetValueOrDefault(key, Languages["en"].GetValueOrDefault(key, key))));

@@ -730,7 +730,7 @@ public sealed class MainViewModel : Bindable
     private void LoadBackups()
     {
         RecentBackups.Clear();
-        foreach (var value in repository.RecentBackups()) RecentBackups.Add(value);
+        foreach (var backup in repository.RecentBackups()) RecentBackups.Add(backup);
         Raise(nameof(NoRecentBackupsVisibility));
     }
 
@@ -1070,10 +1070,10 @@ public sealed class MainViewModel : Bindable
     {
         var (start, end) = ReportRange();
         ReportDays.Clear();
-        foreach (var value in repository.Days(start, end)) ReportDays.Add(value);
+        foreach (var day in repository.Days(start, end)) ReportDays.Add(day);
         reportSummary = repository.FinancialSummary(start, end, Settings, IsMonthlyReport ? ReportPeriodKind.Monthly : IsDailyReport ? ReportPeriodKind.Daily : ReportPeriodKind.Custom);
         ReportCategories.Clear();
-        foreach (var value in repository.CategorySummary(start, end, Settings.Language)) ReportCategories.Add(value);
+        foreach (var category in repository.CategorySummary(start, end, Settings.Language)) ReportCategories.Add(category);
         ReportTopProducts.Clear();
         foreach (var product in repository.ProductMatrix(start, end)
                      .Where(product => product.TotalUnits > 0)
@@ -1191,7 +1191,7 @@ public sealed class MainViewModel : Bindable
             return;
         // Authorization is asked only after the user confirms. It is tied to the active window
         // when there is one.
-        if (!SensitiveOperationAuthorization.Request(this, Desktop.SensitiveOperation.Restore, Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)))
+        if (!SensitiveOperationAuthorization.Request(this, SensitiveOperation.Restore, Application.Current?.Windows.OfType<Window>().FirstOrDefault(window => window.IsActive)))
             return;
         try
         {

@@ -161,8 +161,8 @@ public partial class SettingsWorkspace : UserControl
     {
         // The Restore button's DataContext is the BackupEntry from the BackupHistory template; the
         // file name is resolved against the view model's backup folder.
-        if (sender is Button b && b.DataContext is BackupEntry be && DataContext is MainViewModel vm)
-            vm.RestoreSpecific(System.IO.Path.Combine(vm.BackupFolder, be.FileName));
+        if (sender is Button button && button.DataContext is BackupEntry backup && DataContext is MainViewModel vm)
+            vm.RestoreSpecific(System.IO.Path.Combine(vm.BackupFolder, backup.FileName));
     }
 
     private void EnablePassword_Click(object sender, RoutedEventArgs e) => EditPassword(PasswordDialogMode.Enable);
