@@ -57,9 +57,9 @@ public partial class DamageEditor : Window
 		var purchase = original.Id > 0 ? original.UnitPurchasePriceSnapshot : selected.Purchase;
 		// A saved item whose product is not in the list shows the first product in the locked box,
 		// but keeps its own product id and name.
-		var kept = original.Id > 0 && selected.Id != original.ProductId;
+		var keepsOriginalProduct = original.Id > 0 && selected.Id != original.ProductId;
 		// New items get the current UTC time; edits keep the original creation time and date.
-		Result = new DamagedItem(original.Id, original.Date, kept ? original.ProductId : selected.Id, kept ? original.ProductName : selected.Name, quantity, purchase, original.Id > 0 ? original.CreatedAt : DateTime.UtcNow);
+		Result = new DamagedItem(original.Id, original.Date, keepsOriginalProduct ? original.ProductId : selected.Id, keepsOriginalProduct ? original.ProductName : selected.Name, quantity, purchase, original.Id > 0 ? original.CreatedAt : DateTime.UtcNow);
 		DialogResult = true;
 	}
 }

@@ -80,14 +80,14 @@ public partial class ProductEditor : Window
     {
         if (!decimal.TryParse(PurchaseBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var purchase) ||
             !decimal.TryParse(SellingBox.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var selling) ||
-            CategoryBox.SelectedValue is not string category ||
+            CategoryBox.SelectedValue is not string categoryId ||
             string.IsNullOrWhiteSpace(NameBox.Text) || purchase < 0 || selling < 0)
         { MessageBox.Show(Localization.T("ProductValidation"), Localization.T("AppName")); return; }
         // Selling below purchase is allowed only after the user confirms with OK.
         if (selling < purchase && MessageBox.Show(Localization.T("NegativeProfit"), Localization.T("AppName"), MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
         // The Id is kept from the original product, so editing updates that product instead of
         // creating a new one.
-        Result = new Product(original.Id, NameBox.Text.Trim(), category, purchase, selling,
+        Result = new Product(original.Id, NameBox.Text.Trim(), categoryId, purchase, selling,
             ActiveBox.IsChecked == true, imagePath, "", AlternativeName1Box.Text, AlternativeName2Box.Text);
         DialogResult = true;
     }

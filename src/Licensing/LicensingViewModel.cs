@@ -120,12 +120,12 @@ public sealed class LicensingViewModel : Bindable
         // Feedback is built from the install result's own decision, because after a failure the
         // re-evaluated decision describes the stored licence, not the key just entered.
         var result = workflow.Install(LicenseKey.Trim());
-        var failed = result.Decision;
+        var installDecision = result.Decision;
         decision = result.Installed ? result.Decision : workflow.Evaluate();
         // Success also requires a Licensed state, so an installed key that still evaluates to
         // another state is shown as a failure.
         var ok = result.Installed && decision.State == EntitlementState.Licensed;
-        Feedback = ok ? T("ActivationSucceeded") : Failure(failed);
+        Feedback = ok ? T("ActivationSucceeded") : Failure(installDecision);
         FeedbackTone = ok ? LicensingFeedbackTone.Success : LicensingFeedbackTone.Error;
         // The key is cleared only on success, so a mistyped key stays in the box for correction.
         if (ok) { LicenseKey = ""; ActivationVisible = false; }
