@@ -74,9 +74,9 @@ public sealed partial class StoreRepository
         sales.Cell(headerRow, 1).Value = T(language, "ProductName");
         for (var i = 0; i < days.Count; i++)
         {
-            var c = sales.Cell(headerRow, firstDay + i);
-            c.Value = days[i];
-            c.Style.DateFormat.Format = "dd-mmm";
+            var cell = sales.Cell(headerRow, firstDay + i);
+            cell.Value = days[i];
+            cell.Style.DateFormat.Format = "dd-mmm";
         }
         sales.Cell(headerRow, totalUnits).Value = T(language, "TotalUnits");
         sales.Cell(headerRow, totalSales).Value = T(language, "TotalSales");
